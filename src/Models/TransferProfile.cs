@@ -40,3 +40,48 @@ internal sealed record TransferFreeze(
     [property: JsonPropertyName("enabled")] bool Enabled,
     [property: JsonPropertyName("seconds")] double Seconds,
     [property: JsonPropertyName("minimumChangePercent")] double MinimumChangePercent);
+
+internal sealed record TransferIndicator(
+    [property: JsonPropertyName("id")] Guid Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("type")] string Type,
+    [property: JsonPropertyName("enabled")] bool Enabled,
+    [property: JsonPropertyName("color")] int[] Color,
+    [property: JsonPropertyName("tolerance")] double Tolerance,
+    [property: JsonPropertyName("region")] TransferRegion Region,
+    [property: JsonPropertyName("levels")] TransferLevel[] Levels,
+    [property: JsonPropertyName("triggerPercent")] double TriggerPercent,
+    [property: JsonPropertyName("comparison")] string Comparison,
+    [property: JsonPropertyName("imageTrigger"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] ImageTriggerConfig? ImageTrigger = null);
+
+internal sealed record TransferRegion(
+    [property: JsonPropertyName("left")] int Left,
+    [property: JsonPropertyName("top")] int Top,
+    [property: JsonPropertyName("width")] int Width,
+    [property: JsonPropertyName("height")] int Height);
+
+internal sealed record TransferLevel(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("emoji")] string Emoji,
+    [property: JsonPropertyName("threshold")] double Threshold,
+    [property: JsonPropertyName("photo")] bool Photo);
+
+/// <summary>
+/// Why an export or import failed; the name is what the transfer diagnostic shows.
+/// </summary>
+internal enum ProfileTransferError
+{
+    Data,
+    Format,
+    Version,
+    Size,
+    DuplicateCharacter,
+    DuplicateIndicator,
+    IndicatorSettings,
+    TemplateLink,
+    TemplateMissing,
+    TemplateCorrupt,
+    TemplateAccess,
+    Serialization,
+    Write,
+}

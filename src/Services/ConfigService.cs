@@ -66,6 +66,84 @@ public sealed class ConfigService
         return config;
     }
 
+    /// <summary>
+    /// Loads the configuration and applies the saved secrets; saves are refused until this
+    /// succeeds. A damaged config.json is restored from the backup pair, and a fresh data folder
+    /// gets a default config.json. Throws ConfigRecoveryException when nothing valid is left.
+    /// </summary>
+    internal AppConfig Load()
+    {
+        lock (_installSync)
+        {
+            var active = _journal.ReadActive();
+            var config = TryParse(active.Config, out var identityMigrated);
+            if (config == null)
+            {
+                var backup = _journal.ReadBackup();
+                config = TryParse(backup?.Config, out identityMigrated);
+                if (config != null)
+                {
+                    InstallConfig(backup!.Config, ConfigWrite.Restore, null, pairedBackup: backup);
+                    active = backup;
+                }
+                else if (active.Config != null || HasSavedImageData())
+                {
+                    throw new ConfigRecoveryException();
+                }
+                else
+                {
+                    config = Normalize(new AppConfig());
+                    InstallConfig(JsonSerializer.SerializeToUtf8Bytes(config, Options), ConfigWrite.Update, null);
+                }
+            }
+
+            if (active.Secrets is { } stored)
+            {
+                if (SecretStore.Decode(stored) is { } secrets)
+                {
+                    SecretStore.Apply(secrets, config);
+                }
+                else
+                {
+                    CrashDiagnostics.Write("ConfigService.Load", "secrets.dat could not be decoded.");
+                }
+            }
+            // Plaintext credentials of an older config fill only what secrets.dat left empty, and
+            // saving moves them into secrets.dat.
+            var legacy = active.Config == null ? new SecretPayload() : ExtractLegacySecrets(ReadText(active.Config));
+            if (!legacy.IsEmpty || identityMigrated)
+            {
+                var merged = SecretStore.Capture(config);
+                merged.BotToken = Fill(merged.BotToken, legacy.BotToken);
+                merged.SocksUsername = Fill(merged.SocksUsername, legacy.SocksUsername);
+                merged.SocksPassword = Fill(merged.SocksPassword, legacy.SocksPassword);
+                merged.HttpUsername = Fill(merged.HttpUsername, legacy.HttpUsername);
+                merged.HttpPassword = Fill(merged.HttpPassword, legacy.HttpPassword);
+                SecretStore.Apply(merged, config);
+                InstallConfig(JsonSerializer.SerializeToUtf8Bytes(config, Options), ConfigWrite.Update,
+                    legacy.IsEmpty ? null : merged);
+            }
+            return FinishLoading(config);
+        }
+
+        static string Fill(string current, string legacy) => current.Length > 0 ? current : legacy;
+    }
+
+    /// <summary>Null for absent content and for content that is not a valid configuration.</summary>
+    private static AppConfig? TryParse(byte[]? content, out bool identityMigrated)
+    {
+        identityMigrated = false;
+        try
+        {
+            return content == null ? null : ParseConfig(ReadText(content), out identityMigrated);
+        }
+        catch (JsonException ex)
+        {
+            CrashDiagnostics.Write("ConfigService.Load", ex.Message);
+            return null;
+        }
+    }
+
     private static AppConfig ParseConfig(string json, out bool identityMigrated)
     {
         return Normalize(

@@ -212,3 +212,25 @@ internal sealed class GitHubUpdateChecker : IAsyncDisposable
 
     private sealed record Cache(DateTimeOffset LastRequest, DateTimeOffset? RetryAt, bool RateLimited, string? Version, string? Notes, DateTimeOffset? CheckedAt);
 }
+
+internal enum UpdateCheckStatus
+{
+    NotChecked = 0,
+    Checking,
+    UpToDate,
+    UpdateAvailable,
+    RateLimited,
+    Unavailable,
+    InvalidResponse,
+}
+
+/// <summary>
+/// UpdateAvailable comes from the cached release, not from Status: a failed re-check can still
+/// report a newer version found before.
+/// </summary>
+internal sealed record UpdateCheckSnapshot(
+    UpdateCheckStatus Status,
+    string? LatestVersion,
+    string? ReleaseNotes,
+    DateTimeOffset? LastSuccessfulCheck,
+    bool UpdateAvailable);

@@ -77,7 +77,7 @@ internal sealed class ImageTemplateStore
       ImageComparisonMode.Color,
       planar,
       token,
-      allowTransparentComposite: true))
+      requireOpaque: true))
     {
       return new TemplateImport(TemplateError.Transparency);
     }
@@ -120,7 +120,7 @@ internal sealed class ImageTemplateStore
 
   internal TemplateError CheckPng(byte[] bytes) => _codec.Decode(bytes, exact: true).Error;
 
-  internal (TemplateError Error, MatchPixels Pixels) LoadPixels(Guid id, ImageTemplateAsset? staged)
+  internal (TemplateError Error, MatchPixels Pixels) LoadPixels(Guid id, ImageTemplateAsset? staged = null)
   {
     // A staged asset wins over the stored file, so an unpublished import can be shown before it is
     // saved.

@@ -196,12 +196,12 @@ internal sealed class ImageTriggerState
                 {
                     _misses = 0;
                     // The absence edge is used up even when unarmed, stopped or cooling down, so
-                    // one disappearance alerts at most once. ImageShutdown marks an absence with
+                    // one disappearance alerts at most once. ImageAbsence marks an absence with
                     // no confirmed presence before it.
                     if (!_absent && armed && running)
                     {
-                        noticeKind = _present ? TelegramNoticeKind.ImageAppearanceEnded :
-                            TelegramNoticeKind.ImageShutdown;
+                        noticeKind = _present ? TelegramNoticeKind.ImageDisappearance :
+                            TelegramNoticeKind.ImageAbsence;
                         if (due) fire = true;
                         else LastSuppression = ImageAlertSuppression.AbsenceCooldown;
                     }
@@ -227,9 +227,9 @@ internal sealed class ImageTriggerState
                     noticeKind = TelegramNoticeKind.ImageAbsenceRepeat;
                 }
             }
-            visual = !armed ? ImageReadingStatus.Waiting :
+            visual = !armed ? ImageReadingStatus.WaitingForPresence :
                 _absent && !_needsFreshAbsence ? ImageReadingStatus.Absent :
-                ImageReadingStatus.ConfirmingAbsence;
+                ImageReadingStatus.ConfirmingDisappearance;
         }
         else
         {
@@ -237,7 +237,7 @@ internal sealed class ImageTriggerState
             // from consecutive frames on one side of the band.
             _matches = _misses = 0;
             visual = _present ? ImageReadingStatus.Present :
-                !armed ? ImageReadingStatus.Waiting :
+                !armed ? ImageReadingStatus.WaitingForPresence :
                 _absent ? ImageReadingStatus.Absent : ImageReadingStatus.Idle;
         }
         // The reverse alarm shows only for an armed, freshly confirmed absence.
@@ -319,6 +319,19 @@ internal sealed class ImageTemplateException(TemplateError error)
     : IOException(TemplateCatalog.Description(error))
 {
     internal TemplateError Error { get; } = error;
+}
+
+/// <summary>
+/// The texts are Map keys; callers translate them.
+/// </summary>
+internal static class TemplateCatalog
+{
+    internal const string InvalidRegionMessage = "Проверьте размер области и её положение внутри видимой части игрового окна. Выберите область заново.";
+
+    internal static string Description(TemplateError error) => error switch{TemplateError.InvalidRegion=>InvalidRegionMessage,TemplateError.InvalidId or TemplateError.Missing=>"Загрузите изображение или захватите его с экрана.",TemplateError.Access=>"Нет доступа к файлу изображения.",
+        TemplateError.TooLarge=>"Изображение превышает предел 128 × 128 пикселей или 8 МиБ.",TemplateError.UnsupportedFormat=>"Поддерживаются изображения PNG, JPEG и BMP.",TemplateError.Corrupt=>"Файл изображения повреждён.",
+        TemplateError.Transparency=>"Выберите изображение без прозрачности.",TemplateError.LowInformation=>"В эталоне мало различимых деталей для выбранного режима.",TemplateError.DoesNotFit=>"Эталон больше области поиска.",
+        _=>"Проверьте сходство (50–100%), интервал (1–86400 с) и число подтверждений (1–60)."};
 }
 
 internal static class ImageTriggerValidation

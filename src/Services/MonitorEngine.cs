@@ -586,7 +586,7 @@ public sealed class MonitorEngine : IAsyncDisposable
                 st.Alert?.InvalidateReplay(); st.Alert = null;
                 Raise("🟢 Цветовой триггер сброшен",
                     $"Профиль: {p.Name}\nНик: {c.Nickname}\nТриггер: {i.Name}", c.Nickname, characterLifetime: check.Token,
-                    telegramDetails: Notice(TelegramNoticeKind.ColorRecovered, p, c, i, value));
+                    telegramDetails: Notice(TelegramNoticeKind.ColorRecovery, p, c, i, value));
             }
             // A replay is tried only when the state did not change in this cycle, so a fresh alert
             // is not sent twice.
@@ -666,7 +666,7 @@ public sealed class MonitorEngine : IAsyncDisposable
                     st.ActiveLevel = null; st.ActiveThreshold = null; st.ActiveComparison = null;
                     st.Alert?.InvalidateReplay(); st.Alert = null; st.RecoveryChecks = 0;
                             Raise($"🟢 {i.Name} восстановлен", $"Профиль: {p.Name}\nНик: {c.Nickname}\n{i.Name}: {v:F1}%\nПредыдущее состояние: {previous}", c.Nickname,
-                                characterLifetime: check.Token, telegramDetails: Notice(TelegramNoticeKind.BarRecovered, p, c, i, v));
+                                characterLifetime: check.Token, telegramDetails: Notice(TelegramNoticeKind.BarRecovery, p, c, i, v));
                 }
             }
             ObserveAlarmRepeat(p, c, i, check, st, recoveryChanged);
@@ -792,7 +792,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         if (result.Elapsed.Ticks > _imageMaxTicks) Interlocked.Exchange(ref _imageMaxTicks, result.Elapsed.Ticks);
         Interlocked.Increment(ref _imageSearches);
         cycleToken.ThrowIfCancellationRequested();
-        if (result.Status is not (TemplateMatchStatus.Alarm or TemplateMatchStatus.Waiting)
+        if (result.Status is not (TemplateMatchStatus.Found or TemplateMatchStatus.BelowThreshold or TemplateMatchStatus.NotFound)
             || result.Similarity is not double score) { ImageInterrupted(state, ImageReadingStatus.RecognitionError); return; }
         var alarm = false;
         var existingDelivery = state.CurrentDelivery;
@@ -806,7 +806,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         {
         alarm = state.Observe(
             score / 100, options, TelegramEventClock, running,
-            activated: !reconcile, _cycleNotifications.Muted);
+            allowRepeat: !reconcile, _cycleNotifications.Muted);
         switch (state.LastSuppression)
         {
             case ImageAlertSuppression.AppearanceCooldown:
@@ -1191,7 +1191,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         if (availability.Observe(success, TelegramEventClock) is not { } observed)
         {
             if (!success && availability.IsLost && availability.Alert?.CanReplay(_cycleNotifications) == true)
-                ReconcileAlert(check, availability.Alert, new(TelegramNoticeKind.CaptureLost, id, character.Nickname, profile.Name, ""));
+                ReconcileAlert(check, availability.Alert, new(TelegramNoticeKind.CaptureLost, id, character.Nickname, profile.Name, "", null));
             return;
         }
         var (kind, duration) = observed;
@@ -1200,7 +1200,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         Raise(recovery ? "✅ Захват игрового окна восстановлен" : "⚠️ Захват игрового окна недоступен",
             $"{profile.Name} · {character.Nickname}" + (duration is { } d ? $" · {d:hh\\:mm\\:ss}" : ""),
             character.Nickname, characterLifetime: check.Token,
-            telegramDetails: new(kind, id, character.Nickname, profile.Name, "", Duration: duration),
+            telegramDetails: new(kind, id, character.Nickname, profile.Name, "", null, UnavailableFor: duration),
             deliveryLifetime: _cts?.Token ?? default, alertDelivery: availability.Alert);
     }
 

@@ -213,7 +213,7 @@ internal static class ProfileTransfer
             // Bytes are compared in full as well as by hash, so two different images that share a
             // digest are never merged. Only the first matching existing template per digest is
             // kept.
-            if (!existing.ContainsKey(key) && local[key].Any(a => a.Png.AsSpan().SequenceEqual(png)))
+            if (!existing.ContainsKey(key) && local[key].Any(a => a.Png.SequenceEqual(png)))
                 existing.Add(key, (id, png));
             // local.Count is the number of distinct imported digests, so the scan stops once every
             // one of them has an existing match.
@@ -225,7 +225,7 @@ internal static class ProfileTransfer
         foreach (var (sourceId, asset) in sourceAssets)
         {
             var digest = PngDigest(asset);
-            if (existing.TryGetValue(digest, out var match) && asset.Png.AsSpan().SequenceEqual(match.Png))
+            if (existing.TryGetValue(digest, out var match) && asset.Png.SequenceEqual(match.Png))
                 remap.Add(sourceId, match.Id);
             else
             {

@@ -15,4 +15,6 @@ internal sealed class ProfileTransferException : Exception
     /// Failure category carried with the exception; read-only after construction.
     /// </summary>
     public ProfileTransferError Error { get; }
+
+    public ProfileTransferException(ProfileTransferError error) : base($"Profile transfer failed: {error}.") => Error = error;
 }

@@ -134,3 +134,9 @@ internal sealed class Socks5ProxyConnector
         }
     }
 }
+
+/// <summary>
+/// The proxy refused the offered methods or the credentials. An IOException, so the HTTP
+/// handler passes it on as the inner exception of its request failure.
+/// </summary>
+internal sealed class Socks5AuthenticationException(string message) : IOException(message);

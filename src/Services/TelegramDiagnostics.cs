@@ -21,3 +21,15 @@ internal sealed record TelegramDiagnosticSession(
     IReadOnlyList<string> Steps,
     Func<bool> IsCurrent,
     Func<Action<ProbeStep>, CancellationToken, Task<ProbeState>> Run);
+
+/// <summary>Pending is the default: a step that has not run yet.</summary>
+internal enum ProbeState
+{
+    Pending = 0,
+    Running,
+    Success,
+    Warning,
+    Failed,
+    Skipped,
+    Cancelled,
+}

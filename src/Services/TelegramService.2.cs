@@ -34,3 +34,24 @@ internal sealed record TelegramStatusView(
     Guid PauseScope = default,
     string? ProfileName = null,
     TelegramNotificationState Notifications = default);
+
+/// <summary>
+/// The name is also what the history keeps as the event kind.
+/// </summary>
+internal enum TelegramNoticeKind
+{
+    BarAlarm,
+    BarRecovery,
+    ColorAlarm,
+    ColorRecovery,
+    CaptureLost,
+    CaptureRestored,
+    AlarmRepeat,
+    ImageAlarm,
+    /// <summary>A confirmed image disappeared.</summary>
+    ImageDisappearance,
+    /// <summary>The image is absent with no confirmed presence before.</summary>
+    ImageAbsence,
+    ImagePresenceRepeat,
+    ImageAbsenceRepeat,
+}

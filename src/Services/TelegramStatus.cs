@@ -216,3 +216,17 @@ internal sealed class TelegramAlertReplay
         finally { source.Dispose(); }
     }
 }
+
+/// <summary>
+/// Stored as an int; Generated is 0, the stage of a new delivery.
+/// </summary>
+internal enum TelegramDeliveryStage
+{
+    Generated = 0,
+    Queued,
+    Accepted,
+    Failed,
+    Unsent,
+    Discarded,
+    Resolved,
+}

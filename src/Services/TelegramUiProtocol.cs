@@ -126,3 +126,46 @@ internal sealed record TelegramIndicatorView(string Name, bool ColorTrigger, boo
 internal sealed record TelegramCharacterView(Guid Id, string Name, string Profile,
     TelegramCharacterState State, DateTimeOffset? LastSuccessful, bool? WindowFound,
     TelegramIndicatorView[] Indicators);
+
+/// <summary>
+/// Each value is the ASCII character that stands for the action in callback data.
+/// </summary>
+internal enum TelegramUiAction
+{
+    None = 0,
+    Home = 'h',
+    Refresh = 'r',
+    Characters = 'l',
+    Character = 'c',
+    Screenshots = 's',
+    DesktopShot = 'd',
+    CharacterShot = 'x',
+    Controls = 'k',
+    Start = 'S',
+    Stop = 'T',
+    Check = 'C',
+    Pause = 'p',
+    Resume = 'u',
+    PauseAll = 'P',
+    ResumeAll = 'U',
+    Notifications = 'n',
+    SetNotifications = 'N',
+    Events = 'e',
+    Diagnostics = 'g',
+    DisplayMode = 'm',
+    Game = 'G',
+    NotificationSoundMenu = 'o',
+    NotificationSoundSlot = 'O',
+}
+
+/// <summary>Unknown, the default, means no fresh readings.</summary>
+internal enum TelegramCharacterState
+{
+    Unknown = 0,
+    Active,
+    Alarm,
+    Paused,
+    Stopped,
+    Missing,
+    Stale,
+}

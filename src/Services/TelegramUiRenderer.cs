@@ -107,20 +107,20 @@ internal static class TelegramUiRenderer
                 _ = text.AppendLine(Word("Область массовой паузы", "Bulk pause scope") + ": "
                     + (status.PauseScope == Guid.Empty ? Word("Все включённые профили", "All enabled profiles") : Label(status.ProfileName, 60)));
                 _ = text.AppendLine(NotificationState(status.Notifications, english));
-                rows.Add([status.Running ? b(Word("■ Остановить", "■ Stop"), TelegramUiAction.MonitorOff) : b(Word("▶ Запустить", "▶ Start"), TelegramUiAction.MonitorOn)]);
+                rows.Add([status.Running ? b(Word("■ Остановить", "■ Stop"), TelegramUiAction.Stop) : b(Word("▶ Запустить", "▶ Start"), TelegramUiAction.Start)]);
                 rows.Add([b(Word("⏸ Пауза всех", "⏸ Pause all"), TelegramUiAction.PauseAll, status.PauseScope), b(Word("▶ Возобновить всех", "▶ Resume all"), TelegramUiAction.ResumeAll, status.PauseScope)]);
                 rows.Add([b(Word("🔔 Уведомления", "🔔 Notifications"), TelegramUiAction.Notifications)]);
                 rows.Add([b(Word("Последние события", "Recent events"), TelegramUiAction.Events), b(Word("Диагностика", "Diagnostics"), TelegramUiAction.Diagnostics)]);
-                rows.Add([b(Word("🔄 Проверить сейчас", "🔄 Check now"), TelegramUiAction.CheckNow), Home()]);
+                rows.Add([b(Word("🔄 Проверить сейчас", "🔄 Check now"), TelegramUiAction.Check), Home()]);
                 break;
             case TelegramUiAction.Notifications:
                 _ = text.AppendLine(NotificationState(status.Notifications, english));
                 // The option number 0–6 is carried in the page field of the button target. Option
                 // 0 turns notifications back on.
-                rows.Add([b(NotificationOption(1, english), TelegramUiAction.NotificationsFor, default, 1), b(NotificationOption(2, english), TelegramUiAction.NotificationsFor, default, 2)]);
-                rows.Add([b(NotificationOption(3, english), TelegramUiAction.NotificationsFor, default, 3), b(NotificationOption(4, english), TelegramUiAction.NotificationsFor, default, 4), b(NotificationOption(5, english), TelegramUiAction.NotificationsFor, default, 5)]);
-                rows.Add([b(NotificationOption(6, english), TelegramUiAction.NotificationsFor, default, 6)]);
-                rows.Add([b(NotificationOption(0, english), TelegramUiAction.NotificationsFor, default, 0), b(Word("← Управление", "← Controls"), TelegramUiAction.Controls)]);
+                rows.Add([b(NotificationOption(1, english), TelegramUiAction.SetNotifications, default, 1), b(NotificationOption(2, english), TelegramUiAction.SetNotifications, default, 2)]);
+                rows.Add([b(NotificationOption(3, english), TelegramUiAction.SetNotifications, default, 3), b(NotificationOption(4, english), TelegramUiAction.SetNotifications, default, 4), b(NotificationOption(5, english), TelegramUiAction.SetNotifications, default, 5)]);
+                rows.Add([b(NotificationOption(6, english), TelegramUiAction.SetNotifications, default, 6)]);
+                rows.Add([b(NotificationOption(0, english), TelegramUiAction.SetNotifications, default, 0), b(Word("← Управление", "← Controls"), TelegramUiAction.Controls)]);
                 break;
             default:
                 _ = text.AppendLine("🎮 Game Monitor").AppendLine(MonitorState(status.Running, english)).AppendLine();

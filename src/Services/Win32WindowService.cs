@@ -25,7 +25,7 @@ public sealed class Win32WindowService
     /// The result is in screen coordinates. A client area of 800x600 with its origin at screen
     /// (100,50) gives (100,50,900,650). Returns null if the window is gone or a conversion fails.
     /// </summary>
-    public RectI? GetClientRect(nint h) { if (!IsWindow(h) || !GetClientRect(h, out var r)) return null; POINT tl = new() { X = r.Left, Y = r.Top }, br = new() { X = r.Right, Y = r.Bottom }; return ClientToScreen(h, ref tl) && ClientToScreen(h, ref br) ? new RectI(tl.X, tl.Y, br.X, br.Y) : null; }
+    public RectI? GetClientRect(nint h) { if (!IsWindow(h) || !NativeMethods.GetClientRect(h, out var r)) return null; POINT tl = new() { X = r.Left, Y = r.Top }, br = new() { X = r.Right, Y = r.Bottom }; return ClientToScreen(h, ref tl) && ClientToScreen(h, ref br) ? new RectI(tl.X, tl.Y, br.X, br.Y) : null; }
     /// <summary>
     /// Capture is allowed only if the window is visible, not minimized, still in the same process
     /// and at the same screen rectangle.

@@ -6,7 +6,7 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
     ImageTriggerDraft _imageDraft;MatchPixels _templatePixels;BitmapSource _templateBitmap;string _templateName;TemplateError _templateError;CancellationTokenSource _imageWork;bool _thresholdSync;bool _cancelByButton;
     readonly IndicatorPreviewService _preview;readonly int _confirmationChecks;readonly int _recoveryChecks;readonly double _hysteresis;CancellationTokenSource _previewCancellation;bool _closed;
     readonly GameCharacter _ch;readonly Win32WindowService _windows;readonly ScreenCaptureService _capture;readonly IndicatorDetector _detector;readonly IndicatorConfig _i;bool _saving;
-    const string InvalidRegionMessage="Проверьте размер области и её положение внутри видимой части игрового окна. Выберите область заново.";
+    const string InvalidRegionMessage=TemplateCatalog.InvalidRegionMessage;
     /// <summary>
     /// Blocks until the desktop compositor finishes a frame, so the opacity change is on screen
     /// before the capture runs.
@@ -247,10 +247,7 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
  /// Cancels running work and disposes the draft, which owns the staged template.
  /// </summary>
  void CloseImageEditor(){_imageWork?.Cancel();_imageDraft?.Dispose();_prepared.Clear();_templateBitmap=null;_templatePixels=default;TemplateThumbnail.Source=null;}
- static string Explain(TemplateError error)=>error switch{TemplateError.InvalidRegion=>InvalidRegionMessage,TemplateError.InvalidId or TemplateError.Missing=>"Загрузите изображение или захватите его с экрана.",TemplateError.Access=>"Нет доступа к файлу изображения.",
-  TemplateError.TooLarge=>"Изображение превышает предел 128 × 128 пикселей или 8 МиБ.",TemplateError.UnsupportedFormat=>"Поддерживаются изображения PNG, JPEG и BMP.",TemplateError.Corrupt=>"Файл изображения повреждён.",
-  TemplateError.Transparency=>"Выберите изображение без прозрачности.",TemplateError.LowInformation=>"В эталоне мало различимых деталей для выбранного режима.",TemplateError.DoesNotFit=>"Эталон больше области поиска.",
-  _=>"Проверьте сходство (50–100%), интервал (1–86400 с) и число подтверждений (1–60)."};
+ static string Explain(TemplateError error)=>TemplateCatalog.Description(error);
  /// <summary>
  /// Bar and colour checks run one at a time on a copy built from the editor values. A result that
  /// arrives after cancellation is dropped.
