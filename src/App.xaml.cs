@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Windows;
 using GameMonitor.Models;
 using GameMonitor.Services;
@@ -10,8 +11,14 @@ public partial class App : Application
     private FileStream? _lease;
     private ConfigService _configService = null!;
     private AppConfig _config = new();
+    private LogService _log = null!;
+    private ResourceTelemetryService _telemetry = null!;
+    private GitHubUpdateChecker _updates = null!;
+    private TelegramService _telegram = null!;
+    private MonitorEngine _engine = null!;
+    private readonly ObservableCollection<HistoryItem> _history = [];
 
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         try
@@ -59,6 +66,95 @@ public partial class App : Application
                 image: MessageBoxImage.Warning);
         }
         LocalizationService.SetLanguage(_config.Ui.Language);
+
+        _log = new LogService(_configService);
+        _telemetry = new ResourceTelemetryService();
+        _log.DiskLoggingChanged += _telemetry.SetEnabled;
+        _log.Configure(_config.Ui.DiskLogging);
+        _telemetry.SetEnabled(_log.DiskLoggingEnabled);
+        _telemetry.Start();
+        _updates = new GitHubUpdateChecker(AppVersion.Current, Path.Combine(AppPaths.RootDirectory, "update-check.json"));
+        _ = _updates.CheckAsync(automatic: true, startupEnabled: _config.Ui.CheckUpdatesOnStartup);
+
+        _telegram = new TelegramService(_log);
+        var windows = new Win32WindowService();
+        var capture = new ScreenCaptureService();
+        _engine = new MonitorEngine(() => _config, new ScreenshotAttachmentStore(Path.Combine(AppPaths.RootDirectory, "attachments")),
+            _log, windows, capture, new IndicatorDetector())
+        {
+            ImageTemplates = _configService.TemplateCache,
+            ImageArchiveDirectory = AppPaths.ScreenshotDirectory,
+            ReadTelegramNotifications = _telegram.ReadNotificationState,
+        };
+        _engine.EventRaised += OnMonitorEvent;
+        _telegram.Configure(_config);
+
+        try
+        {
+            foreach (var item in await _configService.LoadHistoryAsync()) _history.Add(item);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Text.Json.JsonException)
+        {
+            CrashDiagnostics.Write("App.History", ex);
+        }
+        if (!_configService.CanSaveHistory)
+            LocalizationService.Show("Не удалось безопасно загрузить или восстановить историю. Новые события будут видны в текущем сеансе, но не сохранятся. Восстановите доступ к history.json или его резервной копии и перезапустите приложение.",
+                image: MessageBoxImage.Warning);
+    }
+
+    /// <summary>
+    /// Runs on the engine's thread. Telegram takes its own reference to the screenshot here, before
+    /// the engine releases its one when this returns.
+    /// </summary>
+    private void OnMonitorEvent(MonitorEvent e)
+    {
+        if (!e.HistoryOnly) _telegram.Enqueue(e);
+        _log.Write($"{e.Title} {e.Body}".Replace('\n', ' '));
+        if (e.TelegramOnly) return;
+        var item = new HistoryItem
+        {
+            Time = e.Created,
+            Title = e.Title,
+            Body = e.Body,
+            Nickname = e.Nickname,
+            EventKind = e.TelegramDetails?.Kind.ToString(),
+            IndicatorValue = e.TelegramDetails?.Value,
+            CharacterId = e.TelegramDetails is { Character: var id } && id != Guid.Empty ? id.ToString("N") : null,
+            IndicatorId = e.TelegramDetails?.IndicatorId,
+            UserText = e.TelegramDetails?.UserText,
+            ArchivedScreenshot = e.ArchivedScreenshot,
+        };
+        Dispatcher.BeginInvoke(async () =>
+        {
+            _history.Add(item);
+            while (_history.Count > _config.Monitor.HistoryLimit) _history.RemoveAt(0);
+            await SaveHistoryAsync();
+        });
+    }
+
+    private async Task SaveHistoryAsync()
+    {
+        if (!_configService.CanSaveHistory) return;
+        try
+        {
+            await _configService.SaveHistoryAsync(_history.ToArray());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            CrashDiagnostics.Write("App.SaveHistory", ex);
+        }
+    }
+
+    /// <summary>The ordered shutdown: services stop before the history is saved and the lease released.</summary>
+    internal async Task ExitAsync()
+    {
+        await _engine.DisposeAsync();
+        await _telegram.DisposeAsync();
+        await _updates.DisposeAsync();
+        await _telemetry.DisposeAsync();
+        await _log.DisposeAsync();
+        await SaveHistoryAsync();
+        Shutdown();
     }
 
     protected override void OnExit(ExitEventArgs e)
