@@ -201,13 +201,13 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
    if(result.Best is MatchRegion best){int thickness=Math.Min(2,Math.Min(best.Width,best.Height));Pen pen=new Pen(result.Status==TemplateMatchStatus.Found?Brushes.LimeGreen:Brushes.Tomato,thickness);
     context.DrawRectangle(null,pen,new Rect(best.X+thickness/2d,best.Y+thickness/2d,best.Width-thickness,best.Height-thickness));}}
   drawing.Freeze();PreviewImage.Source=new DrawingImage(drawing);
-  string status=result.Status switch{TemplateMatchStatus.Found=>"Изображение найдено.",TemplateMatchStatus.NotFound=>result.Best.HasValue?"Лучшее совпадение ниже порога.":"Изображение не найдено.",_=>"Ошибка распознавания изображения."};
+  string status=result.Status switch{TemplateMatchStatus.Found=>"Изображение найдено.",TemplateMatchStatus.NotFound or TemplateMatchStatus.BelowThreshold=>result.Best.HasValue?"Лучшее совпадение ниже порога.":"Изображение не найдено.",_=>"Ошибка распознавания изображения."};
   string position=result.Best is MatchRegion found?$"\nX={found.X} Y={found.Y} · {found.Width} × {found.Height} px":"";
   TestResult.Text=T(status)+$"\n{T("Сходство")} {result.Similarity?.ToString("F2")??"—"}% · "+$"{T("Порог")} {settings.MatchThreshold*100:0.##}% · {result.Elapsed.TotalMilliseconds:F1} {T("мс")}"+position;
   // Similarity is a percent and MatchThreshold a fraction. In disappear mode absence needs
   // similarity 3 points under the threshold: 0.85 means below 82%. In appear mode the condition is
   // met only on Found.
-  if(result.Status is TemplateMatchStatus.Found or TemplateMatchStatus.NotFound&&result.Similarity is double similarity){bool reverse=ImageTriggerConfig.IsReverseMode(settings.TriggerMode);bool met=reverse?similarity/100<settings.MatchThreshold-0.03:result.Status==TemplateMatchStatus.Found;
+  if(result.Status is TemplateMatchStatus.Found or TemplateMatchStatus.NotFound or TemplateMatchStatus.BelowThreshold&&result.Similarity is double similarity){bool reverse=ImageTriggerConfig.IsReverseMode(settings.TriggerMode);bool met=reverse?similarity/100<settings.MatchThreshold-0.03:result.Status==TemplateMatchStatus.Found;
    TestResult.Text+="\n"+T(result.Status==TemplateMatchStatus.Found?"Изображение обнаружено":"Изображение не обнаружено")+"\n"+T(reverse?(met?"Условие отсутствия выполнено на этом кадре.":"Условие отсутствия не выполнено на этом кадре."):(met?"Условие присутствия выполнено на этом кадре.":"Условие присутствия не выполнено на этом кадре."));}
   TestResult.BringIntoView();}
  /// <summary>
