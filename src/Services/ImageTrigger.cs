@@ -389,3 +389,49 @@ internal static class ImageTriggerValidation
         width > region.Width || height > region.Height
             ? TemplateError.DoesNotFit : TemplateError.None;
 }
+
+/// <summary>
+/// The image editor's template choice. The chosen template is held in the store, so the
+/// quarantine cannot move it while the editor is open; a replacement is staged and published only
+/// when the indicator is saved.
+/// </summary>
+internal sealed class ImageTriggerDraft : IDisposable
+{
+    private readonly ImageTemplateStore _store;
+    private IDisposable? _hold;
+
+    internal ImageTriggerDraft(IndicatorConfig? indicator, ImageTemplateStore store)
+    {
+        _store = store;
+        Indicator = indicator ?? new IndicatorConfig { Id = ConfigIdentity.NewId(), Type = "image_trigger" };
+        if (ImageTriggerValidation.TryId(Indicator.ImageTrigger?.TemplateId, out var id)) _hold = store.Hold(id);
+    }
+
+    internal IndicatorConfig Indicator { get; }
+    internal ImageTemplateAsset? Replacement { get; private set; }
+
+    internal void Replace(ImageTemplateAsset asset)
+    {
+        Use(asset.Id);
+        Replacement = asset;
+    }
+
+    internal void Select(Guid id) => Use(id);
+
+    internal void ClearTemplate() => Use(null);
+
+    public void Dispose()
+    {
+        _hold?.Dispose();
+        _hold = null;
+    }
+
+    private void Use(Guid? id)
+    {
+        var previous = _hold;
+        _hold = id is { } held ? _store.Hold(held) : null;
+        previous?.Dispose();
+        Replacement = null;
+        Indicator.ImageTrigger = (Indicator.ImageTrigger ?? new ImageTriggerConfig()) with { TemplateId = id?.ToString("N") };
+    }
+}

@@ -846,6 +846,7 @@ public static class LocalizationService
         ["Порог, %"] = "Threshold, %",
         ["Направление сравнения задаётся в настройках индикатора."] = "Comparison direction is configured in the indicator settings.",
         ["Прикреплять скриншот"] = "Attach screenshot",
+        ["Эмодзи"] = "Emoji",
         ["Выбор области"] = "Region selection",
         ["Зажмите ЛКМ и выделите область. Enter — принять, Esc — отмена."] = "Hold the left mouse button and select a region. Enter — accept, Esc — cancel.",
         ["Кликните по нужному цвету. Esc — отмена."] = "Click the desired color. Esc — cancel.",

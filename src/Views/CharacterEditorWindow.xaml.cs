@@ -68,7 +68,7 @@ public partial class CharacterEditorWindow:Window{
             var w=_windows.GetWindowAtScreenPoint(point.X,point.Y);
             if(w==null)
             {
-                LocalizationService.Show("Не удалось определить игровое окно под выбранной точкой.\n\nПопробуйте кликнуть по заголовку окна или по центральной части игры.","Выбор окна",icon:System.Windows.MessageBoxImage.Warning);
+                LocalizationService.Show("Не удалось определить игровое окно под выбранной точкой.\n\nПопробуйте кликнуть по заголовку окна или по центральной части игры.","Выбор окна",image:System.Windows.MessageBoxImage.Warning);
                 return;
             }
             ApplyWindow(w);
@@ -80,10 +80,10 @@ public partial class CharacterEditorWindow:Window{
         }
         catch(Exception ex)
         {
-            LocalizationService.Show("Ошибка выбора окна:\n\n"+ex.Message,"Выбор окна",icon:System.Windows.MessageBoxImage.Error);
+            LocalizationService.Show("Ошибка выбора окна:\n\n"+ex.Message,"Выбор окна",image:System.Windows.MessageBoxImage.Error);
         }
     }
-    private void AddIndicator_Click(object s,RoutedEventArgs e){if(string.IsNullOrWhiteSpace(_character.Title)){LocalizationService.Show("Сначала выберите окно.","Game Monitor",icon:System.Windows.MessageBoxImage.None);return;}EditIndicator(null);}private void EditIndicator_Click(object s,RoutedEventArgs e){if(IndicatorList.SelectedItem is IndicatorChoice c)EditIndicator(c.Indicator);}
+    private void AddIndicator_Click(object s,RoutedEventArgs e){if(string.IsNullOrWhiteSpace(_character.Title)){LocalizationService.Show("Сначала выберите окно.","Game Monitor",image:System.Windows.MessageBoxImage.None);return;}EditIndicator(null);}private void EditIndicator_Click(object s,RoutedEventArgs e){if(IndicatorList.SelectedItem is IndicatorChoice c)EditIndicator(c.Indicator);}
     private void EditIndicator(IndicatorConfig? indicator)
     {
         // A template saved in an earlier edit of this dialog is not yet committed, so it is passed
@@ -109,10 +109,10 @@ public partial class CharacterEditorWindow:Window{
         try
         {
             var profile=ProfileCombo.Text?.Trim()??"";var nick=Nickname.Text?.Trim()??"";
-            if(string.IsNullOrWhiteSpace(profile)||string.IsNullOrWhiteSpace(nick)){LocalizationService.Show("Укажите профиль и ник персонажа.","Персонаж",icon:System.Windows.MessageBoxImage.Information);return;}
+            if(string.IsNullOrWhiteSpace(profile)||string.IsNullOrWhiteSpace(nick)){LocalizationService.Show("Укажите профиль и ник персонажа.","Персонаж",image:System.Windows.MessageBoxImage.Information);return;}
             // A cloned character may carry the source's Title, so it must also have a window
             // handle picked in this dialog.
-            if(string.IsNullOrWhiteSpace(_character.Title)||(_cloning&&_character.Hwnd==0)){LocalizationService.Show("Выберите игровое окно.","Персонаж",icon:System.Windows.MessageBoxImage.Information);return;}
+            if(string.IsNullOrWhiteSpace(_character.Title)||(_cloning&&_character.Hwnd==0)){LocalizationService.Show("Выберите игровое окно.","Персонаж",image:System.Windows.MessageBoxImage.Information);return;}
             // Unparsable text falls back to 300 seconds and 0.05 percent. Seconds has a floor of
             // 1.0 ("0" gives 1.0), and a negative change percent becomes 0.
             _character.Nickname=nick;_character.Enabled=CharacterEnabled.IsChecked==true;_character.FreezeDetection.Enabled=FreezeEnabled.IsChecked==true;_character.FreezeDetection.Seconds=Math.Max(1.0,D(FreezeSeconds.Text,300));_character.FreezeDetection.MinimumChangePercent=Math.Max(0,D(FreezeChange.Text,0.05));
@@ -129,7 +129,7 @@ public partial class CharacterEditorWindow:Window{
                     var error=await CommitCharacterAsync(result,profile,_stagedTemplates.Values.ToArray());
                     // On error the dialog stays open with its edits intact; the finally block
                     // re-enables input.
-                    if(error!=null){LocalizationService.Show(error,"Ошибка сохранения",icon:System.Windows.MessageBoxImage.Error);return;}
+                    if(error!=null){LocalizationService.Show(error,"Ошибка сохранения",image:System.Windows.MessageBoxImage.Error);return;}
                 }
                 finally
                 {
@@ -139,7 +139,7 @@ public partial class CharacterEditorWindow:Window{
             }
             ResultCharacter=result;DialogResult=true;
         }
-        catch(Exception ex){ResultCharacter=null;LocalizationService.Show($"Не удалось сохранить персонажа:\n\n{ex}","Ошибка сохранения",icon:System.Windows.MessageBoxImage.Error);}
+        catch(Exception ex){ResultCharacter=null;LocalizationService.Show($"Не удалось сохранить персонажа:\n\n{ex}","Ошибка сохранения",image:System.Windows.MessageBoxImage.Error);}
     }private void Cancel_Click(object s,RoutedEventArgs e){if(_saving)return;ResultCharacter=null;DialogResult=false;}
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e){if(_saving)e.Cancel=true;base.OnClosing(e);}
     protected override void OnClosed(EventArgs e)
