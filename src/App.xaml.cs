@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using GameMonitor.Models;
 using GameMonitor.Services;
+using GameMonitor.Views;
 
 namespace GameMonitor;
 
@@ -16,7 +17,42 @@ public partial class App : Application
     private GitHubUpdateChecker _updates = null!;
     private TelegramService _telegram = null!;
     private MonitorEngine _engine = null!;
+    private Win32WindowService _windowService = null!;
+    private ScreenCaptureService _capture = null!;
+    private IndicatorDetector _detector = null!;
+    private ScreenshotAttachmentStore _attachments = null!;
     private readonly ObservableCollection<HistoryItem> _history = [];
+    private MainWindow? _main;
+    private TrayService? _tray;
+    /// <summary>Cancelled first on exit; open Telegram diagnostics stop on it.</summary>
+    private readonly CancellationTokenSource _shutdown = new();
+    private volatile string _pauseScope = "";
+
+    // What the windows reach through the App. Config is replaced, never changed, by each publish.
+    internal AppConfig Config => _config;
+    internal ConfigService ConfigService => _configService;
+    internal LogService Log => _log;
+    internal ResourceTelemetryService Telemetry => _telemetry;
+    internal GitHubUpdateChecker Updates => _updates;
+    internal TelegramService Telegram => _telegram;
+    internal MonitorEngine Engine => _engine;
+    internal Win32WindowService WindowService => _windowService;
+    internal ScreenCaptureService Capture => _capture;
+    internal IndicatorDetector Detector => _detector;
+    internal ScreenshotAttachmentStore Attachments => _attachments;
+    internal ObservableCollection<HistoryItem> History => _history;
+    internal TrayService? Tray => _tray;
+    internal CancellationToken ShutdownToken => _shutdown.Token;
+
+    /// <summary>
+    /// The main window's profile filter, Guid.Empty for all profiles; also the scope of Telegram's
+    /// pause-all and resume-all. Set on the UI thread, read from any thread.
+    /// </summary>
+    internal Guid PauseScope
+    {
+        get => Guid.TryParse(_pauseScope, out var id) ? id : Guid.Empty;
+        set => _pauseScope = value.ToString("N");
+    }
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -77,10 +113,11 @@ public partial class App : Application
         _ = _updates.CheckAsync(automatic: true, startupEnabled: _config.Ui.CheckUpdatesOnStartup);
 
         _telegram = new TelegramService(_log);
-        var windows = new Win32WindowService();
-        var capture = new ScreenCaptureService();
-        _engine = new MonitorEngine(() => _config, new ScreenshotAttachmentStore(Path.Combine(AppPaths.RootDirectory, "attachments")),
-            _log, windows, capture, new IndicatorDetector())
+        _windowService = new Win32WindowService();
+        _capture = new ScreenCaptureService();
+        _detector = new IndicatorDetector();
+        _attachments = new ScreenshotAttachmentStore(Path.Combine(AppPaths.RootDirectory, "attachments"));
+        _engine = new MonitorEngine(() => _config, _attachments, _log, _windowService, _capture, _detector)
         {
             ImageTemplates = _configService.TemplateCache,
             ImageArchiveDirectory = AppPaths.ScreenshotDirectory,
@@ -100,6 +137,52 @@ public partial class App : Application
         if (!_configService.CanSaveHistory)
             LocalizationService.Show("Не удалось безопасно загрузить или восстановить историю. Новые события будут видны в текущем сеансе, но не сохранятся. Восстановите доступ к history.json или его резервной копии и перезапустите приложение.",
                 image: MessageBoxImage.Warning);
+        ShowMainWindow();
+    }
+
+    /// <summary>
+    /// The main window and, once it exists, the tray icon. Closing the main window exits the
+    /// program.
+    /// </summary>
+    private void ShowMainWindow()
+    {
+        _main = new MainWindow(this);
+        MainWindow = _main;
+        _main.Show();
+        _tray = new TrayService(ActivateMainWindow, _main.StartAsync, _main.StopAsync, _main.ScreenshotAsync, () => _ = ExitAsync());
+        _main.RefreshRuntime();
+    }
+
+    private void ActivateMainWindow()
+    {
+        if (_main is null) return;
+        _main.Show();
+        if (_main.WindowState == WindowState.Minimized) _main.WindowState = WindowState.Normal;
+        _main.Activate();
+    }
+
+    /// <summary>
+    /// Gives ids to new profiles, characters and indicators, saves the profiles (with the staged
+    /// templates) and publishes the result. Unchanged character objects keep their sessions, so
+    /// callers replace, never change, what they edit. False when the save failed.
+    /// </summary>
+    internal async Task<bool> SaveProfilesAsync(List<GameProfile> profiles, IReadOnlyList<ImageTemplateAsset>? templates = null,
+        IReadOnlyList<ImageTemplateEntry>? imported = null)
+    {
+        var previous = _config;
+        var next = new AppConfig { Telegram = previous.Telegram, Monitor = previous.Monitor, Ui = previous.Ui, Profiles = profiles };
+        ConfigIdentity.EnsureUniqueIds(next);
+        try
+        {
+            next.ImageTemplateLibrary = await _configService.SaveProfilesAsync(previous, profiles, templates, imported);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            CrashDiagnostics.Write("App.SaveProfiles", ex);
+            return false;
+        }
+        _engine.PublishConfiguration(previous, next, () => _config = next);
+        return true;
     }
 
     /// <summary>
@@ -148,6 +231,11 @@ public partial class App : Application
     /// <summary>The ordered shutdown: services stop before the history is saved and the lease released.</summary>
     internal async Task ExitAsync()
     {
+        if (_shutdown.IsCancellationRequested) return;
+        _shutdown.Cancel();
+        foreach (var window in Windows.OfType<TelegramDiagnosticsWindow>().ToArray()) await window.StopAsync();
+        foreach (var window in Windows.OfType<DiagnosticsWindow>().ToArray()) await window.CancelReportAsync();
+        _tray?.Dispose();
         await _engine.DisposeAsync();
         await _telegram.DisposeAsync();
         await _updates.DisposeAsync();
