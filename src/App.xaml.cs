@@ -186,6 +186,36 @@ public partial class App : Application
     }
 
     /// <summary>
+    /// Publishes saved settings (Telegram reconfigures with them; the profiles stay as they are)
+    /// and applies the language, the disk log (telemetry follows it) and the autostart at once.
+    /// </summary>
+    internal void ApplySettings(AppConfig saved)
+    {
+        var previous = _config;
+        var next = new AppConfig
+        {
+            Telegram = saved.Telegram, Monitor = saved.Monitor, Ui = saved.Ui,
+            Profiles = previous.Profiles, ImageTemplateLibrary = previous.ImageTemplateLibrary,
+        };
+        _engine.PublishConfiguration(previous, next, () => _config = next, () => _telegram.Configure(next));
+        LocalizationService.SetLanguage(next.Ui.Language);
+        LocalizationService.ApplyAllWindows();
+        _tray?.RefreshLanguage();
+        _log.Configure(next.Ui.DiskLogging);
+        try
+        {
+            new AutoStartService().Apply(next.Ui.StartWithWindows);
+        }
+        catch (Exception ex)
+        {
+            _log.Write("Автозапуск Windows: " + ex.Message);
+        }
+        foreach (var window in Windows.OfType<TelegramDiagnosticsWindow>()) window.CheckSnapshot();
+        _main?.Rebuild();
+        _log.Write("Настройки сохранены.");
+    }
+
+    /// <summary>
     /// Runs on the engine's thread. Telegram takes its own reference to the screenshot here, before
     /// the engine releases its one when this returns.
     /// </summary>
