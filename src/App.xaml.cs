@@ -107,7 +107,6 @@ public partial class App : Application
         _telemetry = new ResourceTelemetryService();
         _log.DiskLoggingChanged += _telemetry.SetEnabled;
         _log.Configure(_config.Ui.DiskLogging);
-        _telemetry.SetEnabled(_log.DiskLoggingEnabled);
         _telemetry.Start();
         _updates = new GitHubUpdateChecker(AppVersion.Current, Path.Combine(AppPaths.RootDirectory, "update-check.json"));
         _ = _updates.CheckAsync(automatic: true, startupEnabled: _config.Ui.CheckUpdatesOnStartup);
