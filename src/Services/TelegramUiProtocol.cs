@@ -74,12 +74,14 @@ internal static class TelegramUiProtocol
             bulk = action is TelegramUiAction.ResumeAll or TelegramUiAction.PauseAll;
         // Character actions need a sixth part. Only character and bulk actions may carry one, and
         // its id must not be empty. SetNotifications allows pages 0 to 6. Other actions need page
-        // 0 unless they are listed here.
+        // 0 unless they are listed here: the renderer pages the character and screenshot lists and
+        // the character view, whose Pause and Resume keep that page.
         if ((character && parts.Length != 6) ||
             (parts.Length == 6 && (!(character || bulk) ||
                 !Guid.TryParseExact(parts[5], "N", out id) || id == default)) ||
             (action == TelegramUiAction.SetNotifications ? page > 6 :
-                page != 0 && action is not (TelegramUiAction.DisplayMode or
+                page != 0 && action is not (TelegramUiAction.Characters or TelegramUiAction.Screenshots or
+                    TelegramUiAction.Character or TelegramUiAction.Resume or TelegramUiAction.DisplayMode or
                     TelegramUiAction.Game or TelegramUiAction.NotificationSoundMenu or
                     TelegramUiAction.NotificationSoundSlot or TelegramUiAction.Pause))) return false;
         target = new TelegramUiTarget(action, id, page);
