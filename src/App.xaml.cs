@@ -87,6 +87,13 @@ public partial class App : Application
             ReadTelegramNotifications = _telegram.ReadNotificationState,
         };
         _engine.EventRaised += OnMonitorEvent;
+
+        // The bot's answers to its buttons and commands, subscribed before Configure starts polling.
+        // The service's events keep the controller alive. "Pause all" covers the pause scope:
+        // Guid.Empty, every enabled profile, until the main window's profile filter provides it.
+        new TelegramBotController(_telegram, _engine, () => _config, () => Dispatcher.Invoke(() => _history.ToArray()),
+            () => Guid.Empty, _log, windows, capture, new ScreenshotAttachmentStore(Path.Combine(AppPaths.RootDirectory, "attachments", "bot")));
+
         _telegram.Configure(_config);
 
         try
