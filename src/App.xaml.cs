@@ -125,10 +125,9 @@ public partial class App : Application
         _engine.EventRaised += OnMonitorEvent;
 
         // The bot's answers to its buttons and commands, subscribed before Configure starts polling.
-        // The service's events keep the controller alive. "Pause all" covers the pause scope:
-        // Guid.Empty, every enabled profile, until the main window's profile filter provides it.
+        // The service's events keep the controller alive.
         new TelegramBotController(_telegram, _engine, () => _config, () => Dispatcher.Invoke(() => _history.ToArray()),
-            () => Guid.Empty, _log, windows, capture, new ScreenshotAttachmentStore(Path.Combine(AppPaths.RootDirectory, "attachments", "bot")));
+            () => PauseScope, _log, _windowService, _capture, _attachments);
 
         _telegram.Configure(_config);
 
