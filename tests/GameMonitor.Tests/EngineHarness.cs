@@ -86,11 +86,13 @@ internal sealed class EngineHarness : IAsyncDisposable
     }
 }
 
-/// <summary>A clock that moves only when a test advances it.</summary>
+/// <summary>A clock that moves only when a test advances it; it starts at 2026-12-01 08:00 UTC.</summary>
 internal sealed class ManualClock : TimeProvider
 {
+    private static readonly DateTimeOffset Start = new(2026, 12, 1, 8, 0, 0, TimeSpan.Zero);
     private long _ticks = TimeSpan.TicksPerDay;
     public override long TimestampFrequency => TimeSpan.TicksPerSecond;
     public override long GetTimestamp() => _ticks;
+    public override DateTimeOffset GetUtcNow() => Start + TimeSpan.FromTicks(_ticks - TimeSpan.TicksPerDay);
     internal void Advance(TimeSpan by) => _ticks += by.Ticks;
 }

@@ -84,12 +84,6 @@ public sealed class DiagnosticReportTests
 
 public sealed class UpdateCheckTests
 {
-    private sealed class ManualClock : TimeProvider
-    {
-        public DateTimeOffset Now { get; set; } = new(2026, 12, 1, 8, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
-
     private sealed class Releases(Func<HttpResponseMessage> respond) : HttpMessageHandler
     {
         public int Requests { get; private set; }
@@ -153,11 +147,11 @@ public sealed class UpdateCheckTests
         await checker.CheckAsync();
         Assert.Equal(UpdateCheckStatus.RateLimited, checker.Snapshot.Status);
 
-        clock.Now = clock.Now.AddMinutes(30);
+        clock.Advance(TimeSpan.FromMinutes(30));
         await checker.CheckAsync();
         Assert.Equal((UpdateCheckStatus.RateLimited, 1), (checker.Snapshot.Status, handler.Requests));
 
-        clock.Now = clock.Now.AddMinutes(31);
+        clock.Advance(TimeSpan.FromMinutes(31));
         await checker.CheckAsync();
         Assert.Equal(2, handler.Requests);
     }
@@ -167,11 +161,11 @@ public sealed class UpdateCheckTests
     {
         var (checker, handler, clock) = Checker(() => Release("2.6.0"));
         await checker.CheckAsync();
-        clock.Now = clock.Now.AddSeconds(9);
+        clock.Advance(TimeSpan.FromSeconds(9));
         await checker.CheckAsync();
         Assert.Equal((UpdateCheckStatus.UpdateAvailable, 1), (checker.Snapshot.Status, handler.Requests));
 
-        clock.Now = clock.Now.AddSeconds(2);
+        clock.Advance(TimeSpan.FromSeconds(2));
         await checker.CheckAsync();
         Assert.Equal(2, handler.Requests);
     }
