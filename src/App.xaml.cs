@@ -129,8 +129,6 @@ public partial class App : Application
         new TelegramBotController(_telegram, _engine, () => _config, () => Dispatcher.Invoke(() => _history.ToArray()),
             () => PauseScope, _log, _windowService, _capture, _attachments);
 
-        _telegram.Configure(_config);
-
         try
         {
             foreach (var item in await _configService.LoadHistoryAsync()) _history.Add(item);
@@ -143,6 +141,8 @@ public partial class App : Application
             LocalizationService.Show("Не удалось безопасно загрузить или восстановить историю. Новые события будут видны в текущем сеансе, но не сохранятся. Восстановите доступ к history.json или его резервной копии и перезапустите приложение.",
                 image: MessageBoxImage.Warning);
         ShowMainWindow();
+        // After the main window has subscribed, so the header and the tray show the first status.
+        _telegram.Configure(_config);
     }
 
     /// <summary>

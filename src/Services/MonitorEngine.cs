@@ -853,7 +853,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         Measure(ImagePhase.Screenshot);
         _log.Write("IMAGE_TRIGGER: сформирована тревога.");
         Interlocked.Increment(ref _imageAlarms);
-        Raise("▧ Изображение обнаружено", "", character.Nickname, attachment, check.Token,
+        Raise(TelegramUiRenderer.ImageTitle(notice.Kind, false), "", character.Nickname, attachment, check.Token,
             notice,
             alertDelivery: newDelivery, runLifetime: _cts?.Token ?? default,
             archivedScreenshot: archivedScreenshot);

@@ -93,7 +93,7 @@ public sealed class ImageTemplateTests
         var shown = false;
         await using var harness = new EngineHarness(EngineHarness.With(hero), cache) { Paint = f => { if (shown) Draw(f, 40, 20, Noise(7)); } };
         var steps = new List<string>();
-        void Record() => steps.Add(string.Join(",", harness.TakeEvents().Select(e => $"{e.TelegramDetails!.Kind}:{e.TelegramDetails.Indicator}:{e.TelegramDetails.UserText}"))
+        void Record() => steps.Add(string.Join(",", harness.TakeEvents().Select(e => $"{e.TelegramDetails!.Kind}:{e.TelegramDetails.Indicator}:{e.TelegramDetails.UserText}:{e.Title}"))
             + $" {harness.Engine.ReadImage(harness.Config.Profiles[0], hero, sign)!.Status}/{harness.Engine.ReadImage(harness.Config.Profiles[0], hero, gone)!.Status}");
         // Image triggers alert only while monitoring runs. The empty region is flat: no match at all.
         await harness.StartAsync();
@@ -108,10 +108,10 @@ public sealed class ImageTemplateTests
         [
             " Absent/WaitingForPresence",
             " Confirming/Present",
-            "ImageAlarm:Sign:Boss Present/Present",
+            "ImageAlarm:Sign:Boss:▧ Изображение обнаружено Present/Present",
             " Present/Present",
             " Confirming/ConfirmingDisappearance",
-            "ImageDisappearance:Gone: Absent/Absent",
+            "ImageDisappearance:Gone::▧ Изображение исчезло Absent/Absent",
         ], steps);
     }
 }
