@@ -295,7 +295,11 @@ internal sealed class CharacterSessions
             }
             foreach (Slot slot in _checks.Values)
             {
-                slot.Check ??= new CharacterCheck(slot.Media);
+                // Like SetPaused's resume, a paused slot restarts with the image states it stored.
+                slot.Check ??= slot.PausedImages is { } retained
+                    ? new CharacterCheck(slot.Media) { Images = retained }
+                    : new CharacterCheck(slot.Media);
+                slot.PausedImages = null;
             }
         }
     }

@@ -146,7 +146,10 @@ public static class LocalizationService
             }
             foreach (var pair in EnMap)
             {
-                result = ReplaceWholePhrase(result, pair.Value, pair.Key);
+                // A value that stands inside Russian text already there, such as "Windows:" in
+                // "Автозапуск Windows: ", is not English to take back.
+                if (!RuFragmentsByEnglish[pair.Value].Any(russian => result.Contains(russian, StringComparison.Ordinal)))
+                    result = ReplaceWholePhrase(result, pair.Value, pair.Key);
             }
         }
         return result;
@@ -1200,4 +1203,9 @@ public static class LocalizationService
     /// </summary>
     private static readonly KeyValuePair<string, string>[] EnMap =
         Map.OrderByDescending(x => x.Value.Length).ToArray();
+    /// <summary>The Russian fragments that hold a Map value, by that value.</summary>
+    private static readonly ILookup<string, string> RuFragmentsByEnglish = Map.Values.Distinct()
+        .SelectMany(english => Fragments.Where(x => english.Length > 0 && x.Russian.Contains(english, StringComparison.Ordinal)),
+            (english, fragment) => (English: english, fragment.Russian))
+        .ToLookup(x => x.English, x => x.Russian);
 }

@@ -135,9 +135,15 @@ internal sealed class TelegramAlertDelivery(TelegramNotificationState initial, T
 
     internal void Mark(TelegramDeliveryStage stage)
     {
-        // After acceptance, later marks are ignored so a late failure cannot hide it.
-        if (AcceptedAt is null)
-            Volatile.Write(ref _stage, (int)stage);
+        // After acceptance, later marks are ignored so a late failure cannot hide it. The exchange
+        // fails when Accept wrote the stage since it was read, so a racing mark never replaces it.
+        int current;
+        do
+        {
+            current = Volatile.Read(ref _stage);
+            if (AcceptedAt is not null || current == (int)TelegramDeliveryStage.Accepted)
+                return;
+        } while (Interlocked.CompareExchange(ref _stage, (int)stage, current) != current);
     }
 
     internal void Accept()

@@ -150,6 +150,7 @@ public partial class ImageTemplateLibraryWindow : Window
         // while visible.
         if (_visible.Remove(element, out var ticket)) ticket.Cancel();
         if (element.DataContext is Row row) row.ClearThumbnail();
+        UpdateButtons();
     }
 
     private static BitmapSource Thumbnail(MatchPixels pixels)

@@ -104,6 +104,11 @@ public sealed class ImageTemplateTests
             await harness.CheckAsync();
             Record();
         }
+        // Resuming every paused character keeps the image states its pause stored.
+        Assert.True(harness.Engine.SetCharacterPaused(hero.Id, true));
+        harness.Engine.ClearCharacterPauses();
+        await harness.CheckAsync();
+        Record();
         Assert.Equal(
         [
             " Absent/WaitingForPresence",
@@ -112,6 +117,7 @@ public sealed class ImageTemplateTests
             " Present/Present",
             " Confirming/ConfirmingDisappearance",
             "ImageDisappearance:Gone::▧ Изображение исчезло Absent/Absent",
+            " Absent/ConfirmingDisappearance",
         ], steps);
     }
 }

@@ -17,13 +17,14 @@ public sealed class LogAndTelemetryTests
         var log = new LogService(new ConfigService());
         var seen = new List<string>();
         log.LineAdded += seen.Add;
-        log.Write("only in memory");
+        // Russian text that holds an English Map value ("Windows:") stays as it is in Russian mode.
+        log.Write("Автозапуск Windows: only in memory");
         log.Configure(true);
         log.Write("also on disk");
         await log.DisposeAsync();
 
         Assert.Equal(2, seen.Count);
-        Assert.EndsWith("] only in memory", log.Snapshot.First());
+        Assert.EndsWith("] Автозапуск Windows: only in memory", log.Snapshot.First());
         Assert.Equal(seen, log.Snapshot);
         var file = File.ReadAllText(AppPaths.LogPath);
         Assert.Contains("also on disk", file);
