@@ -25,6 +25,15 @@ internal sealed class CharacterSessions
         {
             Check = new CharacterCheck(Media);
         }
+
+        /// <summary>Ends a manual pause: the new check starts with the image states it stored.</summary>
+        public void Resume()
+        {
+            Check = PausedImages is { } retained
+                ? new CharacterCheck(Media) { Images = retained }
+                : new CharacterCheck(Media);
+            PausedImages = null;
+        }
     }
 
     private readonly object _sync = new();
@@ -272,10 +281,7 @@ internal sealed class CharacterSessions
             }
             else
             {
-                slot.Check = slot.PausedImages is { } retained
-                    ? new CharacterCheck(slot.Media) { Images = retained }
-                    : new CharacterCheck(slot.Media);
-                slot.PausedImages = null;
+                slot.Resume();
             }
             // Both pausing and resuming outdate every token from earlier ReadRoster calls.
             RenewRosterLifetime();
@@ -295,11 +301,10 @@ internal sealed class CharacterSessions
             }
             foreach (Slot slot in _checks.Values)
             {
-                // Like SetPaused's resume, a paused slot restarts with the image states it stored.
-                slot.Check ??= slot.PausedImages is { } retained
-                    ? new CharacterCheck(slot.Media) { Images = retained }
-                    : new CharacterCheck(slot.Media);
-                slot.PausedImages = null;
+                if (slot.Check is null)
+                {
+                    slot.Resume();
+                }
             }
         }
     }

@@ -1204,8 +1204,8 @@ public static class LocalizationService
     private static readonly KeyValuePair<string, string>[] EnMap =
         Map.OrderByDescending(x => x.Value.Length).ToArray();
     /// <summary>The Russian fragments that hold a Map value, by that value.</summary>
-    private static readonly ILookup<string, string> RuFragmentsByEnglish = Map.Values.Distinct()
-        .SelectMany(english => Fragments.Where(x => english.Length > 0 && x.Russian.Contains(english, StringComparison.Ordinal)),
+    private static readonly ILookup<string, string> RuFragmentsByEnglish = Map.Values.Where(english => english.Length > 0).Distinct()
+        .SelectMany(english => Fragments.Where(x => x.Russian.Contains(english, StringComparison.Ordinal)),
             (english, fragment) => (English: english, fragment.Russian))
         .ToLookup(x => x.English, x => x.Russian);
 }
