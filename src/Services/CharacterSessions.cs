@@ -25,15 +25,6 @@ internal sealed class CharacterSessions
         {
             Check = new CharacterCheck(Media);
         }
-
-        /// <summary>Ends a manual pause: the new check starts with the image states it stored.</summary>
-        public void Resume()
-        {
-            Check = PausedImages is { } retained
-                ? new CharacterCheck(Media) { Images = retained }
-                : new CharacterCheck(Media);
-            PausedImages = null;
-        }
     }
 
     private readonly object _sync = new();
@@ -281,7 +272,10 @@ internal sealed class CharacterSessions
             }
             else
             {
-                slot.Resume();
+                slot.Check = slot.PausedImages is { } retained
+                    ? new CharacterCheck(slot.Media) { Images = retained }
+                    : new CharacterCheck(slot.Media);
+                slot.PausedImages = null;
             }
             // Both pausing and resuming outdate every token from earlier ReadRoster calls.
             RenewRosterLifetime();
@@ -301,10 +295,11 @@ internal sealed class CharacterSessions
             }
             foreach (Slot slot in _checks.Values)
             {
-                if (slot.Check is null)
-                {
-                    slot.Resume();
-                }
+                // Like SetPaused's resume, a paused slot restarts with the image states it stored.
+                slot.Check ??= slot.PausedImages is { } retained
+                    ? new CharacterCheck(slot.Media) { Images = retained }
+                    : new CharacterCheck(slot.Media);
+                slot.PausedImages = null;
             }
         }
     }
