@@ -225,7 +225,7 @@ public sealed class TelegramService : IAsyncDisposable
             configurationProblem ?? "", Stopwatch.GetElapsedTime(stageStarted), null));
         if (configurationProblem != null) return ProbeState.Failed;
 
-        bool invalidToken = false;
+        bool earlierRouteFailed = false;
         for (int i = 0; i < routes.Length; i++)
         {
             ct.ThrowIfCancellationRequested();
@@ -267,7 +267,7 @@ public sealed class TelegramService : IAsyncDisposable
                     if (identity.Detail == TokenRejected) break;
                     // Records that an earlier route failed, so a success on a later route reports
                     // Warning.
-                    invalidToken = true;
+                    earlierRouteFailed = true;
                     continue;
                 }
 
@@ -276,7 +276,7 @@ public sealed class TelegramService : IAsyncDisposable
                 var recipient = await RunDiagnosticStep(client!, route, RecipientStep, "getChat", stageStarted, token);
                 if (!current()) return ProbeState.Cancelled;
                 publish(recipient);
-                return recipient.State == ProbeState.Success && invalidToken ? ProbeState.Warning : recipient.State;
+                return recipient.State == ProbeState.Success && earlierRouteFailed ? ProbeState.Warning : recipient.State;
             }
         }
         return ProbeState.Failed;
@@ -714,7 +714,6 @@ public sealed class TelegramService : IAsyncDisposable
         try
         {
             string nonce;
-            object markup;
             GameMonitor.Models.AppConfig config;
             long message;
             uint revision;
@@ -735,12 +734,11 @@ public sealed class TelegramService : IAsyncDisposable
                 if (revision == 0) revision = 1;
                 nonce = _uiNonce;
             }
-            markup = TelegramUiProtocol.Keyboard(nonce, revision, view.Buttons, true);
             var payload = new Dictionary<string, object?>
             {
                 ["chat_id"] = config.Telegram.ChatId,
                 ["text"] = view.Text,
-                ["reply_markup"] = markup
+                ["reply_markup"] = TelegramUiProtocol.Keyboard(nonce, revision, view.Buttons, true)
             };
             bool edited = false;
             if (message != 0)
@@ -1992,13 +1990,13 @@ public sealed class TelegramService : IAsyncDisposable
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
                 bufferSize: 64 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
             using var content = new MultipartFormDataContent();
-            var semanticContent = new StreamContent(stream);
+            var documentContent = new StreamContent(stream);
             // The document part is always labelled as JPEG, whatever the file holds.
-            semanticContent.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
+            documentContent.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
             content.Add(new StringContent(config.Telegram.ChatId), "chat_id");
             content.Add(new StringContent(caption, Encoding.UTF8), "caption");
             if (markup != null) content.Add(new StringContent(JsonSerializer.Serialize(markup), Encoding.UTF8), "reply_markup");
-            content.Add(semanticContent, "document", Path.GetFileName(path));
+            content.Add(documentContent, "document", Path.GetFileName(path));
             using var resp = await c.PostAsync(Url(config, r, "sendDocument"), content, token);
             await EnsureOk(resp, token);
             delivery?.Accept();

@@ -255,11 +255,10 @@ internal static class TelegramUiRenderer
     }
 
     /// <summary>
-    /// The 6 is PageSize and must stay equal to it, or the clamp disagrees with the page count from
-    /// Pages. Integer division truncates toward zero, so count 0 gives (-1)/6 = 0 and page 0; count
-    /// 13 allows pages 0 to 2.
+    /// Integer division truncates toward zero, so count 0 gives (-1)/6 = 0 and page 0; count 13
+    /// allows pages 0 to 2.
     /// </summary>
-    private static int Page(int desired, int count) => Math.Clamp(desired, 0, Math.Max(0, (count - 1) / 6));
+    private static int Page(int desired, int count) => Math.Clamp(desired, 0, Math.Max(0, (count - 1) / PageSize));
     private static string Icon(TelegramCharacterState state) => state switch
     {
         TelegramCharacterState.Paused => "⏸",
