@@ -145,9 +145,8 @@ internal static class ImageTemplateMatcher
         {
             var tables = rented.AsSpan(0, 2 * channels * tableLength);
             BuildIntegrals(planes, width, height, channels, tables, token);
-            var result = FindBest(planes, width, height, template, threshold, tables,
-                token, useSimd && Avx2.IsSupported);
-            return result with { Elapsed = Stopwatch.GetElapsedTime(start) };
+            return FindBest(planes, width, height, template, threshold, tables,
+                token, useSimd && Avx2.IsSupported) with { Elapsed = Stopwatch.GetElapsedTime(start) };
         }
         finally
         {
@@ -400,7 +399,7 @@ internal static class ImageTemplateMatcher
                 _sums[channel] = sum;
                 // Variance accumulates across channels, matching how FindBest sums the window
                 // variance.
-                Variance += (long)area * squares -
+                Variance += area * squares -
                     (long)sum * sum;
             }
         }

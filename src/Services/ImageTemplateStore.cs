@@ -32,7 +32,8 @@ internal sealed class ImageTemplateStore
   /// bytes.
   /// </summary>
   internal static bool ValidSize(int width, int height) =>
-    width is > 0 and <= 128 && (height is > 0 and <= 128);
+    width is > 0 and <= ImageTemplateMatcher.MaxTemplateDimension
+    && (height is > 0 and <= ImageTemplateMatcher.MaxTemplateDimension);
 
   internal TemplateImport ImportFile(
     string path,

@@ -35,7 +35,7 @@ internal sealed class ImageTriggerState
         // recovery, but retire the outage-period audit and resend after
         // stability has been proven again.
         if (_reverse) CurrentDelivery?.InvalidateReplay();
-        Publish(status, _reverse ? null : null, _reverse ? false : null);
+        Publish(status, null, _reverse ? false : null);
     }
 
     internal bool Observe(
@@ -368,7 +368,7 @@ internal static class ImageTriggerValidation
             return TemplateError.InvalidSettings;
         // Regions are capped at 1280×720. Left and top lie within ±32,768, and the right and
         // bottom edges may not pass 32,768; the long casts keep those sums from overflowing int.
-        if (!indicator.RegionAssigned || indicator.Region is not { Width: > 0 and <= 1280, Height: > 0 and <= 720 } region ||
+        if (!indicator.RegionAssigned || indicator.Region is not { Width: > 0 and <= ImageTemplateMatcher.MaxSearchWidth, Height: > 0 and <= ImageTemplateMatcher.MaxSearchHeight } region ||
             region.Left is < -32_768 or > 32_768 || region.Top is < -32_768 or > 32_768 ||
             (long)region.Left + region.Width > 32_768 || (long)region.Top + region.Height > 32_768)
             return TemplateError.InvalidRegion;

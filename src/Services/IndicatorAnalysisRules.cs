@@ -1,6 +1,3 @@
-#if WINDOWS
-#endif
-
 namespace GameMonitor.Services;
 
 /// <summary>Portable indicator policy shared by capture and action evaluation.</summary>

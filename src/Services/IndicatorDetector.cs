@@ -244,10 +244,10 @@ public sealed class IndicatorDetector
             for (int tx = 0; tx < 96; tx++)
             {
                 int x = Math.Min(frame.Width - 1, tx * frame.Width / 96);
-                int source0 = y * frame.Stride + x * 4;
-                sample[offset++] = source[source0 + 2];
-                sample[offset++] = source[source0 + 1];
-                sample[offset++] = source[source0 + 0];
+                int sourceOffset = y * frame.Stride + x * 4;
+                sample[offset++] = source[sourceOffset + 2];
+                sample[offset++] = source[sourceOffset + 1];
+                sample[offset++] = source[sourceOffset + 0];
             }
         }
         return sample;

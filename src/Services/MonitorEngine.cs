@@ -135,7 +135,7 @@ public sealed class MonitorEngine : IAsyncDisposable
     }
     private async Task CycleCore(CancellationToken ct)
     {
-        (var cfg, var notifications, var rosterLifetime, var characters) = ReadCycleRoster();
+        (var cfg, var notifications, var rosterLifetime, var activeCharacters) = ReadCycleRoster();
         _cycleConfig = cfg;
         _cycleNotifications = notifications;
         // The lock check comes before the memory check. Pending indicators and alert replays are
@@ -170,7 +170,6 @@ public sealed class MonitorEngine : IAsyncDisposable
         }
         var missingEvents = new List<WindowEventItem>();
         var recoveredEvents = new List<WindowEventItem>();
-        var activeCharacters = characters;
         _imageCycleSpent = TimeSpan.Zero;
         _firstSkippedImage = null;
         // The modulo keeps a saved offset valid when the roster has shrunk since the last cycle.
@@ -266,7 +265,7 @@ public sealed class MonitorEngine : IAsyncDisposable
             // notification state.
             var notifications = _notificationsDuringApply ?? ReadTelegramNotifications?.Invoke() ?? default;
             var roster = _sessions.ReadRoster(_get);
-            return (roster.Item1, notifications, roster.Item2, roster.Item3);
+            return (roster.Snapshot, notifications, roster.Lifetime, roster.Targets);
         }
     }
     private void CompleteCycle(IReadOnlyDictionary<string, CharacterMonitorStatus>? status = null)
@@ -755,7 +754,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         if (state.FailedTemplateAt is { } failedAt && Stopwatch.GetElapsedTime(failedAt) < TimeSpan.FromSeconds(5))
         { ImageInterrupted(state, ImageReadingStatus.TemplateError); return; }
         cycleToken.ThrowIfCancellationRequested();
-        var readTemplate = ImageTemplates?.Get(templateId, comparison, check.Token).Item2;
+        var readTemplate = ImageTemplates?.Get(templateId, comparison, check.Token).Template;
         if (readTemplate is null || readTemplate.Width > bounds.Width || readTemplate.Height > bounds.Height)
         {
             // Отсутствующий или не помещающийся в регион шаблон — ошибка шаблона.
@@ -1212,20 +1211,20 @@ public sealed class MonitorEngine : IAsyncDisposable
         if (!IsRunning || minutes == 0 || state.LastValue is not { } value || state is not { TriggerActive: true } and not { ActiveLevel: not null })
         { state.Repeat?.Reset(); return; }
         // One captured clock is used for both phase transition and send decision.
-        var now = TelegramEventClock;
+        var clock = TelegramEventClock;
         var repeat = state.Repeat ??= new();
         if (changed) repeat.Reset();
-        if (repeat.IsDue(_cycleNotifications, minutes, now)
+        if (repeat.IsDue(_cycleNotifications, minutes, clock)
             // Provisional replay and a fresh alert must both complete before the repeat timer starts.
             && (state.Alert?.ReplayPending != true
-                && (state.Alert?.AcceptedAt is not { } accepted || now.GetElapsedTime(accepted) >= TimeSpan.FromMinutes(minutes))
-                && (_lastRepeat is not { } last || now.GetElapsedTime(last) >= TimeSpan.FromSeconds(2))))
+                && (state.Alert?.AcceptedAt is not { } accepted || clock.GetElapsedTime(accepted) >= TimeSpan.FromMinutes(minutes))
+                && (_lastRepeat is not { } last || clock.GetElapsedTime(last) >= TimeSpan.FromSeconds(2))))
         {
-            _lastRepeat = now.GetTimestamp();
+            _lastRepeat = clock.GetTimestamp();
             Raise("🔁 Тревога продолжается", "", character.Nickname, characterLifetime: check.Token,
                 telegramDetails: Notice(TelegramNoticeKind.AlarmRepeat, profile, character, indicator, value,
                     state.ActiveLevel),
-                telegramOnly: true, deliveryLifetime: repeat.MarkSent(now),
+                telegramOnly: true, deliveryLifetime: repeat.MarkSent(clock),
                 runLifetime: _cts?.Token ?? default, alertDelivery: state.Alert);
         }
     }

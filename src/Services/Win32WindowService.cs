@@ -88,7 +88,7 @@ public sealed class Win32WindowService
             {
                 try
                 {
-                    var hook1 = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
+                    var mouseInfo = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
 
                     if (hook != 0)
                     {
@@ -96,7 +96,7 @@ public sealed class Win32WindowService
                         hook = 0;
                     }
 
-                    tcs.TrySetResult(hook1.pt);
+                    tcs.TrySetResult(mouseInfo.pt);
                 }
                 catch (Exception ex)
                 {
