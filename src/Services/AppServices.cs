@@ -194,16 +194,16 @@ internal sealed class CardOrderStore
         var available = current.ToHashSet();
         // Remove both filters to still-configured IDs and consumes them, so nothing is appended
         // twice below.
-        var converted = _order.Where(available.Remove).ToList();
+        var order = _order.Where(available.Remove).ToList();
 
         // Preserve the position of an explicitly added card right after the given card.
-        var insert = insertAfter == Guid.Empty ? -1 : converted.IndexOf(insertAfter);
+        var insert = insertAfter == Guid.Empty ? -1 : order.IndexOf(insertAfter);
         // The added card is placed only if it is configured and not already positioned. Otherwise
         // it falls through to the append.
-        if (insert >= 0 && available.Remove(added)) converted.Insert(insert + 1, added);
+        if (insert >= 0 && available.Remove(added)) order.Insert(insert + 1, added);
 
-        converted.AddRange(current.Where(available.Contains));
-        _order = converted.ToArray();
+        order.AddRange(current.Where(available.Contains));
+        _order = order.ToArray();
         if (!_order.AsSpan().SequenceEqual(_saved)) Persist(_order);
     }
 

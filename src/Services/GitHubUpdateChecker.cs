@@ -70,15 +70,15 @@ internal sealed class GitHubUpdateChecker : IAsyncDisposable
             _cache = new(now, null, false, _cache?.Version, _cache?.Notes, _cache?.CheckedAt);
             Publish(UpdateCheckStatus.Checking);
             using CancellationTokenSource timeout = new(_timeout, _clock), linked = CancellationTokenSource.CreateLinkedTokenSource(stop, timeout.Token);
-            CancellationToken self = linked.Token; UpdateCheckStatus? result;
+            CancellationToken token = linked.Token; UpdateCheckStatus? result;
             try
             {
                 using HttpRequestMessage request = new(HttpMethod.Get, Api);
                 request.Headers.UserAgent.ParseAdd("GameMonitor");
                 request.Headers.Accept.ParseAdd("application/vnd.github+json");
-                using HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, self).ConfigureAwait(false);
-                self.ThrowIfCancellationRequested();
-                if (response.StatusCode == HttpStatusCode.OK) { (string latest, string notes) = await ReadReleaseAsync(response.Content, self).ConfigureAwait(false); _cache = _cache with { Version = latest, Notes = notes, CheckedAt = _clock.GetUtcNow() }; result = null; }
+                using HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
+                token.ThrowIfCancellationRequested();
+                if (response.StatusCode == HttpStatusCode.OK) { (string latest, string notes) = await ReadReleaseAsync(response.Content, token).ConfigureAwait(false); _cache = _cache with { Version = latest, Notes = notes, CheckedAt = _clock.GetUtcNow() }; result = null; }
                 else { result = ClassifyError(response, out DateTimeOffset? wait); _cache = _cache with { RetryAt = wait, RateLimited = result is UpdateCheckStatus.RateLimited }; }
             }
             catch (Exception ex) when (ex is JsonException or InvalidDataException) { result = UpdateCheckStatus.InvalidResponse; }

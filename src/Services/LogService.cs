@@ -5,15 +5,15 @@ using System.Threading.Channels;
 namespace GameMonitor.Services;
 
 /// <summary>In-memory log plus a background disk writer fed by a bounded
-/// channel. Write() never touches the disk (PROD-1.12) — it formats the line,
+/// channel. Write() never touches the disk — it formats the line,
 /// raises LineAdded, and enqueues for the background task, so a slow
-/// drive on the probe/guard path can no longer stall a tick. When the channel
+/// drive can no longer stall a monitoring cycle. When the channel
 /// is full the oldest pending line is dropped: a momentary write storm loses
-/// some on-disk log lines, never probe data (rows live in ProbeStore).
+/// some on-disk log lines.
 ///
-/// PROD-2.9: <see cref="Write"/> now normalises the text through
-/// <see cref="LocalizationService.F"/> so any caller that passes a key (e.g.
-/// "log.guard.darkAttach") is translated to the current language at the source
+/// <see cref="Write"/> normalises the text through
+/// <see cref="LocalizationService.F"/> so any caller that passes a key
+/// is translated to the current language at the source
 /// of truth — not per-call-site. The in-memory snapshot therefore holds the
 /// human-readable form.</summary>
 public sealed class LogService : IAsyncDisposable
@@ -22,9 +22,9 @@ public sealed class LogService : IAsyncDisposable
     private readonly Task _writer;
     private long _writeFailures; // warn once per failure run, not every line
     private int _loggingEnabled;
-    private const long MaxLogBytes = 5 * 1024 * 1024L; // rotate at 5 MB (PROD-1.18)
+    private const long MaxLogBytes = 5 * 1024 * 1024L; // rotate at 5 MB
 
-    /// <summary>PROD-2.9 round 4: fires for every formatted
+    /// <summary>Fires for every formatted
     /// log line (after F()-localisation).</summary>
     public event Action<string>? LineAdded;
     public event Action<bool>? DiskLoggingChanged;
@@ -56,7 +56,7 @@ public sealed class LogService : IAsyncDisposable
         public void Write(string text)
     {
                 text = LocalizationService.F(text);
-                // Truncate abnormally large inputs (PROD-1.17).
+                // Truncate abnormally large inputs.
         if (text.Length > 8 * 1024) text = text.Substring(0, 8 * 1024) + " [truncated]";
         var line = $"[{DateTime.Now:dd.MM.yyyy HH:mm:ss}] {text}";
         _lines.Enqueue(line);
@@ -109,9 +109,9 @@ public sealed class LogService : IAsyncDisposable
                 }
                 catch (Exception ex)
                 {
-                    // A failed disk log must not take the monitor down (P-2),
+                    // A failed disk log must not take the monitor down,
                     // but a permanent failure (disk full, permissions) must
-                    // not vanish silently either (P-5): report the first
+                    // not vanish silently either: report the first
                     // failure of a run and then rate-limit, since this line
                     // itself comes from the thing that is failing.
                     long n = Interlocked.Increment(ref _writeFailures);

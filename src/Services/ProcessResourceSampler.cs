@@ -25,7 +25,7 @@ internal sealed class ProcessResourceSampler : IDisposable
         // read yields null.
         var cpu = cpuTime is { } current && _lastCpu is { } previous
             ? CpuPercent(current - previous.Cpu, Stopwatch.GetElapsedTime(previous.Timestamp, now), Environment.ProcessorCount)
-            : (double?)null;
+            : null;
         _lastCpu = cpuTime is null ? null : (cpuTime.Value, now);
         var started = TryRead(() => _process.StartTime.ToUniversalTime());
         // A negative uptime (start time later than the current clock) is returned as null.
@@ -37,7 +37,7 @@ internal sealed class ProcessResourceSampler : IDisposable
             TryRead(() => _process.HandleCount),
             ReadGuiResources(_process, guiGdiObjects),
             ReadGuiResources(_process, guiUserObjects),
-            uptime >= TimeSpan.Zero ? uptime : (TimeSpan?)null);
+            uptime >= TimeSpan.Zero ? uptime : null);
     }
 
     /// <summary>

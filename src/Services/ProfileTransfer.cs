@@ -430,7 +430,7 @@ internal static class ProfileTransfer
             foreach (var template in document.Templates)
             {
                 Require(template is not null && pendingTemplates.Remove(template.Id), ProfileTransferError.TemplateLink);
-                Require(template!.Png is { Length: > 0 and <= 96 * 1024 }, ProfileTransferError.TemplateCorrupt);
+                Require(template!.Png is { Length: > 0 and <= ImageTemplateStore.MaxPngBytes }, ProfileTransferError.TemplateCorrupt);
                 // Version 3 requires a display name. Version 2 must carry neither a name nor a
                 // creation time, matching what ExportTemplates writes when no library is given.
                 Require(document.SchemaVersion == LibraryVersion

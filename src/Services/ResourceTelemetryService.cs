@@ -82,8 +82,7 @@ public sealed class ResourceTelemetryService : IAsyncDisposable
             // older is lost. The limit is 20 * 1024 * 1024 = 20,971,520 bytes.
             if (File.Exists(_path) && new FileInfo(_path).Length > MaxFileSize)
             {
-                string oldPath = _path + ".old";
-                File.Move(_path, oldPath, true);
+                File.Move(_path, _path + ".old", true);
             }
             bool exists = File.Exists(_path);
             var lines = new List<string>();
@@ -103,8 +102,7 @@ public sealed class ResourceTelemetryService : IAsyncDisposable
             {
                 try
                 {
-                    int handles = process.HandleCount;
-                    processes.Add((process, handles));
+                    processes.Add((process, process.HandleCount));
                 }
                 catch
                 {
