@@ -122,7 +122,7 @@ public static class LocalizationService
             // could turn it into "Game window не найдено.".
             foreach (var pair in RuFragments)
             {
-                result = result.Replace(pair.Item1, pair.Item2, StringComparison.Ordinal);
+                result = result.Replace(pair.Russian, pair.English, StringComparison.Ordinal);
             }
             // The Map pass needs the boundary check because many keys are short words. Without it,
             // "да" would be rewritten inside "удалось" and "нет" inside longer words. Longest key
@@ -142,7 +142,7 @@ public static class LocalizationService
             // always returns to the same one of "Выполняется" and "Запущен".
             foreach (var pair in EnFragments)
             {
-                result = result.Replace(pair.Item2, pair.Item1, StringComparison.Ordinal);
+                result = result.Replace(pair.English, pair.Russian, StringComparison.Ordinal);
             }
             foreach (var pair in EnMap)
             {

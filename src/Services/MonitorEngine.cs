@@ -931,7 +931,7 @@ public sealed class MonitorEngine : IAsyncDisposable
         var searches = Interlocked.Read(in _imageSearches);
         // The average stays null until the first search completes, so there is no division by
         // zero.
-        return new(template.Item1, template.Item2, searches == 0 ? null : TimeSpan.FromTicks(Interlocked.Read(in _imageTicks) / searches), TimeSpan.FromTicks(Interlocked.Read(in _imageMaxTicks)),
+        return new(template.Count, template.Bytes, searches == 0 ? null : TimeSpan.FromTicks(Interlocked.Read(in _imageTicks) / searches), TimeSpan.FromTicks(Interlocked.Read(in _imageMaxTicks)),
             Interlocked.Read(in _imageSkips), Interlocked.Read(in _imageCaptureErrors), Interlocked.Read(in _imageTemplateErrors), Interlocked.Read(in _imageRecognitionErrors),
             Interlocked.Read(in _imageQueueRejections),
             Interlocked.Read(in _imageAppearanceCooldown), Interlocked.Read(in _imageRepeatCooldown),

@@ -227,14 +227,14 @@ public partial class DiagnosticsWindow : Window
         Checks.Text = formatting.Number(monitor.Cycles.Completed);
         Errors.Text = formatting.Number(monitor.Cycles.Errors);
         var images = monitor.Images;
-        ImageMetrics.Text = $"IMAGE_TRIGGER: {monitor.ActiveImages} {nd("активных", "active")}\n" +
-            $"{nd("Кэш", "Cache")}: {images.Cached} / {formatting.Memory(images.CacheBytes)}\n" +
-            $"{nd("Поиск (среднее / максимум)", "Search (average / max)")}: {formatting.Duration(images.Average)} / {formatting.Duration(images.Maximum)}\n" +
-            $"{nd("Ошибки: кадр / шаблон / поиск", "Errors: capture / template / search")}: {images.CaptureErrors} / {images.TemplateErrors} / {images.RecognitionErrors}\n" +
-            $"{nd("Пропуски / отказ очереди", "Skipped / queue rejected")}: {images.Skips} / {images.QueueRejections}\n" +
-            $"{nd("Пауза тревог: появление / повтор", "Cooldown: appearance / repeat")}: {images.AppearanceCooldown} / {images.RepeatCooldown}\n" +
-            $"{nd("Повторы при отключённых тревогах", "Eligible repeats while muted")}: {images.RepeatMuted}\n" +
-            $"{nd("Тревоги / отсутствие в cooldown", "Alerts / absence in cooldown")}: {images.Alarms} / {images.AbsenceCooldown}";
+        ImageMetrics.Text = $"IMAGE_TRIGGER: {monitor.ActiveImages} {Word("активных", "active")}\n" +
+            $"{Word("Кэш", "Cache")}: {images.Cached} / {formatting.Memory(images.CacheBytes)}\n" +
+            $"{Word("Поиск (среднее / максимум)", "Search (average / max)")}: {formatting.Duration(images.Average)} / {formatting.Duration(images.Maximum)}\n" +
+            $"{Word("Ошибки: кадр / шаблон / поиск", "Errors: capture / template / search")}: {images.CaptureErrors} / {images.TemplateErrors} / {images.RecognitionErrors}\n" +
+            $"{Word("Пропуски / отказ очереди", "Skipped / queue rejected")}: {images.Skips} / {images.QueueRejections}\n" +
+            $"{Word("Пауза тревог: появление / повтор", "Cooldown: appearance / repeat")}: {images.AppearanceCooldown} / {images.RepeatCooldown}\n" +
+            $"{Word("Повторы при отключённых тревогах", "Eligible repeats while muted")}: {images.RepeatMuted}\n" +
+            $"{Word("Тревоги / отсутствие в cooldown", "Alerts / absence in cooldown")}: {images.Alarms} / {images.AbsenceCooldown}";
 
         var telegram = _telegram();
         Pending.Text = formatting.Number(telegram.Pending);
@@ -250,6 +250,6 @@ public partial class DiagnosticsWindow : Window
     /// <summary>
     /// Picks text by the current language at call time, for strings not passed through T.
     /// </summary>
-    internal static string nd(string ru, string en)
+    internal static string Word(string ru, string en)
         => LocalizationService.IsEnglish ? en : ru;
 }

@@ -65,13 +65,12 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
   _imageDraft=new ImageTriggerDraft(ImageTriggerValidation.IsImage(_i)?_i:null,store);if(SeedTemplate is ImageTemplateAsset seed)_imageDraft.Replace(seed);RefreshTemplate();
   if(!ImageTriggerValidation.TryId(_imageDraft.Indicator.ImageTrigger?.TemplateId,out Guid id))return;
   // The staged asset is passed so an unsaved template can still be read.
-  await RunImageWork(async token=>{var loaded=await Task.Run(()=>store.LoadPixels(id,CurrentStagedTemplate),token);token.ThrowIfCancellationRequested();_templateError=loaded.Item1;
-   if(loaded.Item1==TemplateError.None)SetTemplatePixels(loaded.Item2,SeedTemplate?.LibraryName??LibraryConfig?.ImageTemplateLibrary?.FirstOrDefault(e=>Guid.Parse(e.TemplateId)==id)?.DisplayName);RefreshTemplate();});}
+  await RunImageWork(async token=>{var loaded=await Task.Run(()=>store.LoadPixels(id,CurrentStagedTemplate),token);token.ThrowIfCancellationRequested();_templateError=loaded.Error;
+   if(loaded.Error==TemplateError.None)SetTemplatePixels(loaded.Pixels,SeedTemplate?.LibraryName??LibraryConfig?.ImageTemplateLibrary?.FirstOrDefault(e=>Guid.Parse(e.TemplateId)==id)?.DisplayName);RefreshTemplate();});}
  static string Choice(ComboBox combo)=>(combo.SelectedItem as ComboBoxItem)?.Tag as string??"";
  static void SetChoice(ComboBox combo,string key,int fallback){combo.SelectedItem=combo.Items.OfType<ComboBoxItem>().FirstOrDefault(item=>object.Equals(item.Tag,key));if(combo.SelectedItem==null)combo.SelectedIndex=fallback;}
  ImageComparisonMode SelectedImageMode=>Choice(ImageComparison)=="color"?ImageComparisonMode.Color:ImageComparisonMode.Grayscale;
  static string T(string text)=>LocalizationService.T(text);
- internal static string Tr(string text)=>LocalizationService.T(text);
  /// <summary>
  /// The existing Id is kept, and a new one is issued only if it is empty. Unparsable threshold text
  /// becomes NaN and unparsable counts become 0 rather than defaults.
@@ -80,7 +79,7 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
   candidate.Name=IndicatorName.Text.Trim();candidate.Type="image_trigger";candidate.Enabled=IndicatorEnabled.IsChecked==true;candidate.Region=Clone(_imageRegion);
   candidate.ImageTrigger=new ImageTriggerConfig{TemplateId=_imageDraft?.Indicator.ImageTrigger?.TemplateId,ComparisonMode=Choice(ImageComparison),MatchThreshold=D(MatchThresholdText.Text,double.NaN)/100,NotificationText=ImageNotification.Text,TriggerMode=Choice(ImageTriggerMode),
    RequireInitialPresence=ImageTriggerConfig.IsReverseMode(Choice(ImageTriggerMode))?RequireInitialPresence.IsChecked==true:true,CooldownSeconds=I(ImageCooldown.Text,0),RequiredMatches=I(ImageMatches.Text,0),RequiredMisses=I(ImageMisses.Text,0),
-   AttachScreenshot=ImageScreenshot.SelectedIndex switch{1=>(bool?)true,2=>(bool?)false,_=>null}};return candidate;}
+   AttachScreenshot=ImageScreenshot.SelectedIndex switch{1=>true,2=>false,_=>null}};return candidate;}
  /// <summary>
  /// Only the first failure is reported, in this order: settings, template load error, missing
  /// pixels, region inside the window, then template no larger than the region.
@@ -92,7 +91,7 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
  /// The search region is capped at 1280 × 720. With no game window found, only the region's own
  /// shape is checked.
  /// </summary>
- bool ImageRegionFits(RegionConfig region){if(region.Width>1280||region.Height>720)return false;WindowInfo window=_windows.FindWindow(_ch);return ValidRegion(region,"image_trigger",window?.ClientRect);}
+ bool ImageRegionFits(RegionConfig region){if(region.Width>ImageTemplateMatcher.MaxSearchWidth||region.Height>ImageTemplateMatcher.MaxSearchHeight)return false;WindowInfo window=_windows.FindWindow(_ch);return ValidRegion(region,"image_trigger",window?.ClientRect);}
  void ImageOptionChanged(object sender,SelectionChangedEventArgs args){if(_initializing)return;SetImageHint();UpdateInitialPresenceVisibility();DraftChanged();}
  void UpdateInitialPresenceVisibility()=>InitialPresenceOptions.Visibility=ImageTriggerConfig.IsReverseMode(Choice(ImageTriggerMode))?Visibility.Visible:Visibility.Collapsed;
  void InitialPresenceChanged(object sender,RoutedEventArgs args){if(!_initializing)DraftChanged();}
@@ -139,7 +138,7 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
  async Task ImportCore(Func<ImageTemplateStore,CancellationToken,TemplateImport> import,string name,CancellationToken token){ImageTemplateStore store=TemplateStore;if(store==null||_imageDraft==null)return;
   // Import and the pixel reload both run off the UI thread. Reading the new asset back confirms
   // that it loads before it replaces the current template.
-  var loaded=await Task.Run<(TemplateError Error,ImageTemplateAsset Asset,MatchPixels Pixels)>(()=>{TemplateImport imported=import(store,token);ImageTemplateAsset asset=imported.Asset;if(asset==null)return (imported.Error,null,default);var pixels=store.LoadPixels(asset.Id,asset);return (pixels.Item1,asset,pixels.Item2);},token);
+  var loaded=await Task.Run<(TemplateError Error,ImageTemplateAsset Asset,MatchPixels Pixels)>(()=>{TemplateImport imported=import(store,token);ImageTemplateAsset asset=imported.Asset;if(asset==null)return (imported.Error,null,default);var pixels=store.LoadPixels(asset.Id,asset);return (pixels.Error,asset,pixels.Pixels);},token);
   // Cancellation is checked before the draft is touched, so cancelled work never swaps the
   // template.
   token.ThrowIfCancellationRequested();if(loaded.Error!=TemplateError.None||loaded.Asset==null){ShowValidation(Explain(loaded.Error));return;}
@@ -169,8 +168,8 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
  /// error.
  /// </summary>
  internal Task SelectLibraryTemplateAsync(ImageTemplateEntry entry)=>RunImageWork(async token=>{ImageTemplateStore store=TemplateStore;if(store==null||_imageDraft==null)return;Guid id=Guid.Parse(entry.TemplateId);
-  using IDisposable hold=store.Hold(id);var loaded=await Task.Run(()=>store.LoadPixels(id,null),token);token.ThrowIfCancellationRequested();if(loaded.Item1!=TemplateError.None){ShowValidation(Explain(loaded.Item1));return;}
-  _imageDraft.Select(id);SetTemplatePixels(loaded.Item2,entry.DisplayName);RefreshTemplate();ClearPreview();DraftChanged();});
+  using IDisposable hold=store.Hold(id);var loaded=await Task.Run(()=>store.LoadPixels(id,null),token);token.ThrowIfCancellationRequested();if(loaded.Error!=TemplateError.None){ShowValidation(Explain(loaded.Error));return;}
+  _imageDraft.Select(id);SetTemplatePixels(loaded.Pixels,entry.DisplayName);RefreshTemplate();ClearPreview();DraftChanged();});
  async void SaveTemplatePng_Click(object sender,RoutedEventArgs args){if(_imageWork!=null||TemplateStore is not ImageTemplateStore store||!ImageTriggerValidation.TryId(_imageDraft?.Indicator.ImageTrigger?.TemplateId,out Guid id))return;
   await ImageTemplateLibraryWindow.ExportAsync(this,store,id,string.IsNullOrWhiteSpace(TemplateNameInput.Text)?IndicatorName.Text:TemplateNameInput.Text,CurrentStagedTemplate);}
  /// <summary>
@@ -269,17 +268,17 @@ public partial class IndicatorEditorWindow:Window{public IndicatorEditorWindow(G
  protected override void OnClosed(EventArgs e){_closed=true;CloseImageEditor();_previewCancellation?.Cancel();ClearPreview();base.OnClosed(e);}
  void ClearPreview(){PreviewImage.Source=null;ReferenceSwatch.Visibility=Visibility.Collapsed;TestResult.Text="";}
  string Describe(IndicatorPreviewResult result,IndicatorConfig draft){IndicatorReading reading=result.Reading;RectI region=result.Region;string symbol=IndicatorComparison.Symbol(reading.Comparison);List<string> lines=new List<string>();
-  if(draft.Type.Equals("color_trigger",StringComparison.OrdinalIgnoreCase)){lines.Add($"{Tr("Доля совпавших пикселей")}  {reading.Percent:F1}%");lines.Add($"{Tr("Условие по кадру")}  {symbol} {draft.TriggerPercent:G}% — "+Tr(reading.TriggerActive?"выполнено":"не выполнено"));
-   lines.Add(Tr("Движок отправляет тревогу при переходе триггера в активное состояние."));}
-  else{lines.Add($"{Tr("Заполнение BAR")}  {reading.Percent:F1}%");AlertLevel level=reading.BarLevel;
-   lines.Add(level!=null?$"{Tr("Уровень по кадру")}  {LocalizationService.F(level.Name)} ({symbol} {level.Threshold:G}%)":Tr(draft.Levels.Count==0?"Уровни тревоги не заданы.":"Ни один порог тревоги на этом кадре не достигнут."));lines.Add(Tr("Условие по кадру")+"  "+symbol);
+  if(draft.Type.Equals("color_trigger",StringComparison.OrdinalIgnoreCase)){lines.Add($"{T("Доля совпавших пикселей")}  {reading.Percent:F1}%");lines.Add($"{T("Условие по кадру")}  {symbol} {draft.TriggerPercent:G}% — "+T(reading.TriggerActive?"выполнено":"не выполнено"));
+   lines.Add(T("Движок отправляет тревогу при переходе триггера в активное состояние."));}
+  else{lines.Add($"{T("Заполнение BAR")}  {reading.Percent:F1}%");AlertLevel level=reading.BarLevel;
+   lines.Add(level!=null?$"{T("Уровень по кадру")}  {LocalizationService.F(level.Name)} ({symbol} {level.Threshold:G}%)":T(draft.Levels.Count==0?"Уровни тревоги не заданы.":"Ни один порог тревоги на этом кадре не достигнут."));lines.Add(T("Условие по кадру")+"  "+symbol);
    // The recovery symbol is the reverse of the alarm symbol; RecoveryBoundary shifts the threshold
    // by the hysteresis.
    foreach(AlertLevel item in IndicatorAnalysisRules.OrderLevels(draft.Levels,reading.Comparison)){bool met=IndicatorComparison.Matches(reading.Percent,item.Threshold,reading.Comparison);double recovery=IndicatorAnalysisRules.RecoveryBoundary(item.Threshold,reading.Comparison,_hysteresis);string recoverySymbol=symbol=="≥"?"≤":"≥";
-    lines.Add($"• {LocalizationService.F(item.Name)}  {symbol} {item.Threshold:G}% — {Tr(met?"выполнено":"не выполнено")} · {Tr("восстановление")} {recoverySymbol} {recovery:G}%");}
-   lines.Add($"{Tr("Проверок подряд для тревоги")}  {_confirmationChecks} · {Tr("для восстановления")}  {_recoveryChecks} · {Tr("Гистерезис")}  {_hysteresis:G} {Tr("п. п.")}");lines.Add(Tr("Гистерезис применяется к активному уровню, когда ни один порог тревоги не достигнут."));}
-  if(!draft.Enabled)lines.Add(Tr("Индикатор выключен в черновике."));lines.Add($"{Tr("Снимок области")}  {region.Width} × {region.Height} px · X={region.Left}, Y={region.Top}");
-  lines.Add($"{Tr("Эталонный цвет")}  RGB({string.Join(", ",draft.Color)}) · {Tr("Допуск")} {draft.Tolerance:G}");lines.Add(Tr("Это анализ одного кадра. Рабочее состояние тревоги не учитывается и не меняется."));return string.Join(Environment.NewLine,lines);}
+    lines.Add($"• {LocalizationService.F(item.Name)}  {symbol} {item.Threshold:G}% — {T(met?"выполнено":"не выполнено")} · {T("восстановление")} {recoverySymbol} {recovery:G}%");}
+   lines.Add($"{T("Проверок подряд для тревоги")}  {_confirmationChecks} · {T("для восстановления")}  {_recoveryChecks} · {T("Гистерезис")}  {_hysteresis:G} {T("п. п.")}");lines.Add(T("Гистерезис применяется к активному уровню, когда ни один порог тревоги не достигнут."));}
+  if(!draft.Enabled)lines.Add(T("Индикатор выключен в черновике."));lines.Add($"{T("Снимок области")}  {region.Width} × {region.Height} px · X={region.Left}, Y={region.Top}");
+  lines.Add($"{T("Эталонный цвет")}  RGB({string.Join(", ",draft.Color)}) · {T("Допуск")} {draft.Tolerance:G}");lines.Add(T("Это анализ одного кадра. Рабочее состояние тревоги не учитывается и не меняется."));return string.Join(Environment.NewLine,lines);}
 
  WindowInfo W()=>_windows.FindWindow(_ch)??throw new InvalidOperationException("Игровое окно не найдено.");
  async void PickRegion_Click(object s,RoutedEventArgs e){if(IsImageType){await PickImageRegion();return;}try{RegionPickerWindow w=new RegionPickerWindow(W(),_capture,_i.Region){Owner=this};
